@@ -1,0 +1,30 @@
+/*
+ * Two plain enums: how the crash prompt presents itself, and how sending logs ended.
+ */
+namespace BravoTra.Diagnostics;
+
+/// <summary>
+/// How the crash flow presents itself.
+/// </summary>
+public enum CrashPromptMode
+{
+    Crash,
+
+    Pending,
+
+    SendLogs,
+
+    CrashAlreadySent
+}
+
+/// <summary>
+/// The outcome of sending the logs.
+/// </summary>
+public enum SendLogsOutcome
+{
+    Canceled,
+
+    Sent,
+
+    Failed
+}
