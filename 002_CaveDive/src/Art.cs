@@ -9,7 +9,7 @@
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using DiveCave;
+using static CaveDive.DiveCave;
 
 namespace CaveDive;
 

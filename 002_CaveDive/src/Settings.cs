@@ -89,7 +89,7 @@ internal sealed class Settings
                     // The file is parsed a second time as a raw document because the typed object
                     // can't tell a missing SoundLevel from the default 60.
                     var root = doc.RootElement;
-                    if (!root.TryGetProperty("SoundLevel", out _)
+                    if (root.ValueKind == JsonValueKind.Object && !root.TryGetProperty("SoundLevel", out _)
                         && root.TryGetProperty("Volume", out var volume) && volume.TryGetInt32(out var step))
                     {
                         // Old step 0 becomes 30, step 2 becomes 100 and any other value 60; for
