@@ -13,7 +13,7 @@ using UnityEngine;
 public sealed class ReefSettings
 {
     public static string Folder
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CaveDive");
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaveDive");
     static string FilePath => Path.Combine(Folder, "settings.json");
 
     // Which edge of the screen the window hangs from.
