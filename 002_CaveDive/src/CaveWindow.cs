@@ -379,7 +379,7 @@ internal sealed class CaveWindow : Window
             r.Inflate(400, 400);
             // The same grown cover rectangle as the grab gate, so the label, lines and glints also
             // vanish over the panel.
-            faded.OpacityMask = DiveWindow.WaterHoleMask(cave.Panel, sharp: true, cover: r);
+            faded.OpacityMask = DiveWindow.WaterHoleMask(cave.Panel, fadeIn: true, area: r);
         }
 
         // The world is in the area's own coordinates; the window is where the area is
@@ -488,13 +488,13 @@ internal sealed class CaveWindow : Window
         // A Shipwreck dive carries the wreck bag; every other dive carries the treasure.
         if (challenge == Challenge.Shipwreck) me.Carry(Wrecks.Bag());
         else me.Carry(treasure);
-        // Finds show only in a Shipwreck dive, the treasure only in Elders, and the spots only in
+        // Finds show only in a Shipwreck dive, the treasure only in a Treasure dive, and the spots only in
         // Survey; the tank always returns.
         foreach (var m in wreckFinds) m.Visibility = challenge == Challenge.Shipwreck ? Visibility.Visible : Visibility.Collapsed;
         silt.Children.Clear();
         lineLayer.Children.Clear();
         tankShape.Visibility = Visibility.Visible;
-        treasureShape.Visibility = challenge == Challenge.Elders ? Visibility.Visible : Visibility.Collapsed;
+        treasureShape.Visibility = challenge == Challenge.Treasure ? Visibility.Visible : Visibility.Collapsed;
         foreach (var s in spots) s.Visibility = challenge == Challenge.Survey ? Visibility.Visible : Visibility.Collapsed;
         // The carried item stays hidden until TakeTreasure or TakeFind reveals it.
         me.Carried.Visibility = Visibility.Collapsed;
@@ -529,7 +529,7 @@ internal sealed class CaveWindow : Window
         // a clip.
         var hull = new PathGeometry();
         hull.Figures.Add(new PathFigure(w.Hull[0],
-            from p in w.Hull.Skip(1) select (PathSegment)new LineSegment(p, true), true));
+            from q in w.Hull.Skip(1) select (PathSegment)new LineSegment(q, true), true));
         hull.Freeze();
         caveArt.Children.Add(new Path { Data = hull, Fill = Art.B("#40000000") });
 

@@ -254,7 +254,7 @@ sealed partial class DiveWindow : Window {
     }
 
     /// <summary>The command-line value after the given name, or null.</summary>
-    static string? ArgAfter(string name) {
+    internal static string? ArgAfter(string name) {
         // Only the first occurrence counts: with arguments "--log", "a.json", ArgAfter("--log")
         // gives "a.json", and a name in last place gives null.
         var i = Array.IndexOf(App.Args, name);

@@ -19,6 +19,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using BravoTra.Diagnostics;
+using CaveDive.Ads;
 
 namespace CaveDive;
 
@@ -30,7 +31,6 @@ internal sealed partial class DiveWindow : Window
     private readonly Border adCard = new() { Visibility = Visibility.Collapsed };
     private readonly TextBlock adCardNews = new();
     private readonly StackPanel adStack = new() { Margin = new Thickness(AdRoom) };
-    private AdWall? adWall;        // open while you're looking at the wall
     private DispatcherTimer? adRest;
 
     /// <summary>
@@ -61,11 +61,7 @@ internal sealed partial class DiveWindow : Window
         // Math.Max keeps a tiny frame from producing a negative size, which WPF rejects.
         Canvas.SetLeft(root, 16);
         Canvas.SetTop(root, 16);
-        frame.SizeChanged += (_, _) =>
-        {
-            root.Width = Math.Max(0, frame.ActualWidth - 32);
-            root.Height = Math.Max(0, frame.ActualHeight - 16);
-        };
+        frame.SizeChanged += ResizeTown;
 
         // The lamp fades to nothing around the edge of its cone, so the beam has soft sides.
         lampMask.GradientStops.Add(new GradientStop(Color.FromArgb(255, 0, 0, 0), 0));
@@ -101,47 +97,18 @@ internal sealed partial class DiveWindow : Window
         BuildCaption();
         StartSound();
 
-        root.SizeChanged += (_, _) => Layout();
+        root.SizeChanged += Clipped;
 
         // The per-frame Rendering handler is added here and removed in Closed and when the panel
         // hides behind the reef; ShowPanelAgain adds it back, so each removal must stay paired
         // with an addition. The reef is queued at Background priority so the panel is up before it
         // opens.
-        Loaded += (_, _) =>
-        {
-            System.Windows.Media.CompositionTarget.Rendering += OnFrame;
-            SystemEvents.SessionSwitch += SessionSwitched;
-            WatchIdle();
-            if (settings.ReefOpen || Array.Exists(App.Args, a => a == "--reef"))
-            {
-                // Reopened once the panel is up.
-                Dispatcher.BeginInvoke(DispatcherPriority.Background, OpenReef);
-            }
-        };
+        Loaded += OnLoaded;
         // SessionSwitch is a static event, so leaving it subscribed would keep this window alive.
         // Settings are saved last, after everything else has stopped.
-        Closed += (_, _) =>
-        {
-            SystemEvents.SessionSwitch -= SessionSwitched;
-            if (reef is { HasExited: false }) Native.CloseUnityWindows(reef.Id);
-            if (saver is { HasExited: false }) Native.CloseUnityWindows(saver.Id);
-            idleWatch?.Stop();
-            System.Windows.Media.CompositionTarget.Rendering -= OnFrame;
-            CloseCaveWindows();
-            freeWindow?.Close();
-            Sound.Stop();
-            settings.Save();
-        };
+        Closed += Park;
 
-        KeyDown += (_, e) =>
-        {
-            // Only one Escape action runs per key press, in this order: dive, results, freedive,
-            // then the ad wall.
-            if (e.Key == Key.Escape && dive != null) Escape();
-            else if (e.Key == Key.Escape && ResultsShown) CloseResults();
-            else if (e.Key == Key.Escape && free != FreeState.None) CloseFreedive();
-            else if (e.Key == Key.Escape && adWall != null) adWall.Shrink();
-        };
+        KeyDown += KeyPressed;
         ShowSign("");
     }
 
@@ -197,6 +164,30 @@ internal sealed partial class DiveWindow : Window
         return null;
     }
 
+    /// <summary>
+    /// The screen saver: after ScreenSaverMinutes with no input, the reef covers every screen
+    /// until the next input ends it. Not while the screen is kept on (a film), a program runs full
+    /// screen, the session is locked, the reef is already open, or CAVEDIVE_SAVER is "0".
+    /// </summary>
+    private void WatchIdle()
+    {
+        if (!ShowSaver || idleWatch != null) return;
+        idleWatch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        idleWatch.Tick += (_, _) =>
+        {
+            if (saver is { HasExited: true }) { saver.Dispose(); saver = null; }
+            if (saver != null || reef != null || locked || settings.ScreenSaverMinutes <= 0) return;
+            if (Native.IdleSeconds() < settings.ScreenSaverMinutes * 60 || Native.ScreenKeptOn() || Native.FullScreenAppRunning()) return;
+            if (ReefPath() is not { } path) return;
+            var u = new ProcessStartInfo(path) { UseShellExecute = false };
+            u.ArgumentList.Add("-popupwindow");
+            u.ArgumentList.Add("--saver");
+            AppLog.Info("Starting the screen saver");
+            saver = Process.Start(u);
+        };
+        idleWatch.Start();
+    }
+
     private void OpenReef()
     {
         // Only one reef at a time. Any dive or freedive is ended before the panel hides.
@@ -208,7 +199,7 @@ internal sealed partial class DiveWindow : Window
             return;
         }
         if (dive != null) EndDive(DiveEnd.GaveUp);
-        if (free != FreeState.None) CloseFreedive();
+        if (free != Free.None) CloseFreedive();
         // Saved right away, so the next start reopens the reef through the check in Loaded.
         settings.ReefOpen = true;
         settings.Save();
@@ -427,7 +418,7 @@ internal sealed partial class DiveWindow : Window
             // Any running dive or freedive ends first, because the cave it runs in is about to be
             // rebuilt.
             if (dive != null) EndDive(DiveEnd.GaveUp);
-            if (free != FreeState.None) CloseFreedive();
+            if (free != Free.None) CloseFreedive();
             Place();
             BuildCave();
 

@@ -12,19 +12,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using BravoTra.Diagnostics;
-using BravoTra.Theme;
 using Shape = System.Windows.Shapes.Shape;
 
 namespace CaveDive;
 
 internal sealed partial class DiveWindow : Window
 {
-    /// <summary>
-    /// Primary monitor DPI divided by 96, set by BuildCave; physical pixels are divided by it, so
-    /// at 144 dpi (1.5) a 1920 px work area becomes 1280 units wide.
-    /// </summary>
-    double mainScale;
-
     void BuildCave()
     {
         // Old windows are closed before the early return, so with no monitors or no handle the

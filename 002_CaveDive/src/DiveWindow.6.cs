@@ -18,10 +18,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using BravoTra.Diagnostics;
-using BravoTra.Media;
-using BravoTra.Storage;
-using BravoTra.UI;
-using BravoTra.Windowing;
 using Color = System.Windows.Media.Color;
 using MediaBrushes = System.Windows.Media.Brushes;
 using Point = System.Windows.Point;
@@ -379,7 +375,7 @@ internal sealed partial class DiveWindow : Window
         }
         if (!active) return;
 
-        if (free != Free.Off)
+        if (free != Free.None)
         {
             // The dive's own windows, same buttons as the mouse: A is the main one,
             // B stops and goes up.

@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using System.Windows.Threading;
 
 namespace CaveDive;
 
@@ -330,7 +331,7 @@ internal sealed partial class DiveWindow
     {
         // A lesson needs a loaded cave and no dive in progress; otherwise the call does nothing.
         if (cave == null || dive != null) return;
-        if (free != Free.Off) CloseFreedive();
+        if (free != Free.None) CloseFreedive();
         if (settingsCard.Visibility == Visibility.Visible) CloseSettings();
 
         BravoTra.Diagnostics.AppLog.Info("Lesson started");
@@ -481,6 +482,101 @@ internal sealed partial class DiveWindow
         resultsCard.MouseLeave += (_, _) => { if (resultsCard.IsVisible) resultsAway.Start(); };
         resultsAway.Tick += (_, _) => CloseResults();
         root.Children.Add(resultsCard);
+    }
+
+    bool ResultsShown => resultsCard.Visibility == Visibility.Visible;
+
+    /// <summary>
+    /// The card after a dive: what it earned against its target, the air left and the stars, which
+    /// light one by one. It closes by itself after ResultsSeconds. A preview, from the launch
+    /// switches, leaves the saved settings alone; random shows a random find in place of the dive's.
+    /// </summary>
+    void ShowResults(Challenge dive, string title, string text, string? line, double seconds, double target,
+        double air, int stars, bool record = false, bool random = false, bool preview = false)
+    {
+        resultsFor = dive;
+        if (!preview) { settings.Dives++; settings.Save(); }
+        sign.Visibility = Visibility.Collapsed;
+        var ink = Art.B(Ink);
+        TextBlock Text(string s, double size, string colour = Ink, bool bold = false) => new()
+        {
+            Text = s, FontSize = Art.T(size), Foreground = Art.B(colour), TextWrapping = TextWrapping.Wrap,
+            FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, Margin = new Thickness(0, 0, 0, 3)
+        };
+        var panel = new StackPanel();
+        var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
+        head.Children.Add(Treasures.Icon(dive));
+        head.Children.Add(Text(title, 14, bold: true));
+        panel.Children.Add(head);
+        panel.Children.Add(Text(text, 11.5));
+        if (line != null)
+        {
+            // What came up, with its picture.
+            var find = dive switch
+            {
+                Challenge.Treasure => Treasures.Shape(random ? Treasures.Pick(null) : treasure ?? Treasure.Lamp, glow: false),
+                Challenge.Shipwreck => random ? Wrecks.Shape((WreckFind)Random.Shared.Next(3), false) : Wrecks.Bag(),
+                _ => null
+            };
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 4) };
+            if (find != null) row.Children.Add(new Border { Width = 30, Height = 26, Child = new Canvas { Children = { find }, RenderTransform = new TranslateTransform(15, 16) } });
+            row.Children.Add(Text("Brought up: " + line, 11, InkSoft, bold: true));
+            panel.Children.Add(row);
+        }
+        panel.Children.Add(Text($"Time {Clock(seconds)}, target {Clock(target)}{(record ? "  New best time!" : "")}", 11, record ? Teal : InkSoft));
+        panel.Children.Add(Text($"Air left {Math.Round(Math.Clamp(air, 0, 100))}%", 11, InkSoft));
+        var starRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 4) };
+        var earned = new System.Windows.Shapes.Path[3];
+        for (int i = 0; i < 3; i++)
+        {
+            earned[i] = Art.Star(Art.T(16), false);
+            earned[i].Margin = new Thickness(0, 0, 6, 0);
+            starRow.Children.Add(earned[i]);
+        }
+        starRow.Children.Add(Text($"{stars} of 3", 11, InkSoft));
+        panel.Children.Add(starRow);
+        var again = Pill("Dive again", DiveAgain);
+        var ok = Pill("OK", CloseResults);
+        ok.Margin = new Thickness(8, 0, 0, 0);
+        panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { again, ok } });
+        resultsCard.Child = panel;
+
+        // The earned stars light one at a time.
+        resultsCount?.Stop();
+        int lit = 0;
+        resultsCount = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+        resultsCount.Tick += (_, _) =>
+        {
+            if (lit >= stars) { resultsCount.Stop(); return; }
+            Art.SetStar(earned[lit++], true);
+        };
+        resultsCount.Start();
+        resultsCard.Visibility = Visibility.Visible;
+        resultsAway.Stop();
+        resultsAway.Start();
+        Layout();
+    }
+
+    /// <summary>Takes the card away and shows the sign again.</summary>
+    void CloseResults()
+    {
+        if (!ResultsShown) return;
+        ShowSign("");
+    }
+
+    /// <summary>Takes the card away without touching the sign: ShowSign calls this first.</summary>
+    void HideResults()
+    {
+        resultsAway.Stop();
+        resultsCount?.Stop();
+        resultsCard.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>The same dive again, from the card.</summary>
+    void DiveAgain()
+    {
+        HideResults();
+        StartDive(resultsFor);
     }
 
     static Brush RuledPaper()

@@ -163,11 +163,6 @@ internal sealed partial class DiveWindow : Window
         root.Height = Math.Max(0, frame.ActualHeight - 16);
     }
 
-    void Escape()
-    {
-        if (dive.HasValue) EndDive(DiveEnd.GaveUp);   // the way out is still always up
-    }
-
     void Clipped(object _, SizeChangedEventArgs e)
     {
         Layout();

@@ -34,7 +34,6 @@ internal sealed partial class DiveWindow : Window
     /// nothing.
     /// </summary>
     private Border? adNote;
-    private readonly Grid adFace;
     /// <summary>
     /// The ad now on the card; null means none is chosen, and ShowAd then picks one.
     /// </summary>
@@ -54,10 +53,7 @@ internal sealed partial class DiveWindow : Window
     /// time.
     /// </summary>
     private bool adAsked;
-    private readonly DispatcherTimer adTimer;
     private Border? adSpeaker;
-    private readonly Border adCard;
-    private readonly TextBlock adCardNews;
     /// <summary>
     /// Any AdWall that has finished counts as asked for, as can any call made with true.
     /// </summary>
@@ -80,7 +76,6 @@ internal sealed partial class DiveWindow : Window
     /// The side window that hosts adStack, owned by this window once it is loaded.
     /// </summary>
     private Window? adSide;
-    private readonly StackPanel adStack;
 
     /// <summary>
     /// The speaker button shows MutedGlyph while ads are muted and SoundGlyph otherwise.
@@ -90,15 +85,15 @@ internal sealed partial class DiveWindow : Window
     private const string PlayGlyph = "\uE768";
 
     // --- Autopilot ---
-    private readonly bool autopilot;
-    private readonly string autopilotLog;
+    private readonly bool autopilot = Array.IndexOf(App.Args, "--autopilot") >= 0;
+    private readonly string? autopilotLog = ArgAfter("--log");
     private List<List<Point>>? pilotLegs;
     private int pilotLeg;
     private int pilotIndex;
     private int pilotStops;
     private double pilotWait;
     private (bool, int, bool, bool) pilotSeen;
-    private readonly List<object> pilotEvents;
+    private readonly List<object> pilotEvents = new();
 
     private const double PanelWidth = 340, PanelHeight = 280;
     public const double Gap = 16;
@@ -108,13 +103,13 @@ internal sealed partial class DiveWindow : Window
     private const double LampRadius = 170, SiltLife = 28;
     private const double FrameTime = 1.0 / 30;
 
-    private readonly Settings settings;
+    private readonly Settings settings = Settings.Load();
     private nint hwnd;
 
     // ---------- The dive's own room ----------
-    private readonly Canvas frame;
-    private readonly Canvas root;
-    private readonly Canvas scene;
+    private readonly Canvas frame = new();
+    private readonly Canvas root = new();
+    private readonly Canvas scene = new();
     /// <summary>
     /// ShowLine is on only when the variable is exactly "1"; the two below are on unless it is
     /// exactly "0", so an unset variable turns them on.
@@ -122,19 +117,19 @@ internal sealed partial class DiveWindow : Window
     private static readonly bool ShowLine = Environment.GetEnvironmentVariable("CAVEDIVE_LINE") == "1";
     private static readonly bool ShowSurvey = Environment.GetEnvironmentVariable("CAVEDIVE_SURVEY") != "0";
     private static readonly bool ShowSaver = Environment.GetEnvironmentVariable("CAVEDIVE_SAVER") != "0";
-    private readonly Diver floater;
-    private readonly SWPath downLine;
-    private readonly Border sign;
+    private readonly Diver floater = new(Art.B(Art.DiverSuit), Art.B(Art.DiverTanks));
+    private readonly SWPath downLine = new() { Stroke = Art.B("#FFE9DDB8"), StrokeThickness = 1.5, IsHitTestVisible = false };
+    private readonly Border sign = new();
     private Border? newsNote;
-    private readonly StackPanel signRows;
-    private readonly TextBlock signNews;
-    private readonly Border hud;
-    private readonly TextBlock airText;
-    private readonly SWPath[] hudStars;
-    private readonly TextBlock[] hudStarText;
+    private readonly StackPanel signRows = new();
+    private readonly TextBlock signNews = new();
+    private readonly Border hud = new() { Visibility = Visibility.Collapsed };
+    private readonly TextBlock airText = new();
+    private readonly SWPath[] hudStars = new SWPath[3];
+    private readonly TextBlock[] hudStarText = new TextBlock[3];
     private double diveTarget;
-    private readonly TextBlock goalText;
-    private readonly Border hint;
+    private readonly TextBlock goalText = new();
+    private readonly Border hint = new() { Visibility = Visibility.Collapsed };
     private readonly Border endButton;
     private Size sceneSize;
     private int look;
@@ -143,11 +138,14 @@ internal sealed partial class DiveWindow : Window
 
     private DiveCave? cave;
 
+    /// <summary>
+    /// Primary monitor DPI divided by 96, set by BuildCave; physical pixels are divided by it, so
+    /// at 144 dpi (1.5) a 1920 px work area becomes 1280 units wide.
+    /// </summary>
     private double mainScale = 1, drainScale = 1;
-    private readonly RadialGradientBrush lampMask;
-    private bool rebuildPending;
+    private readonly RadialGradientBrush lampMask = new();
     private bool startedFromArgs;
-    private readonly bool seeCave;
+    private readonly bool seeCave = Array.IndexOf(App.Args, "--see-cave") >= 0;
 
     // --- The dive ---
     private Challenge? dive;
@@ -167,10 +165,10 @@ internal sealed partial class DiveWindow : Window
     private bool tankTaken, carrying, rescued;
     private bool thirdWarned;
     private bool steering, paused;
-    private readonly List<SwimmingFish> caveFish;
-    private readonly Random fishRng;
+    private readonly List<SwimmingFish> caveFish = new();
+    private readonly Random fishRng = new();
     private Treasure? treasure;
-    private readonly bool[] aboard;
+    private readonly bool[] aboard = new bool[3];
     private bool caveWreck;
     private bool[] mapped = new bool[4];
     private readonly List<Point> trail = new();
@@ -192,7 +190,7 @@ internal sealed partial class DiveWindow : Window
     private const int ReefBackToSpring = 10;
     private DispatcherTimer? reefWait;
     private bool panelFadingOut;
-    private readonly DispatcherTimer newsAway;
+    private readonly DispatcherTimer newsAway = new() { Interval = TimeSpan.FromSeconds(NewsSeconds) };
     private const double NewsSeconds = 10;
     private int diveSeed;
 
@@ -205,7 +203,7 @@ internal sealed partial class DiveWindow : Window
     private const int CountFrom = 5;
 
     // --- What the freediver is doing ---
-    private Free? free;
+    private Free free;
     private double freeStart;
     private double holdSeconds;
 
@@ -219,17 +217,18 @@ internal sealed partial class DiveWindow : Window
 
     // --- The pop-out dive ---
     private FreediveWindow? freeWindow;
-    private readonly Border freeCard;
-    private readonly Diver freediver;
-    private readonly Canvas freeRope;
-    private readonly Ellipse ring;
-    private readonly TextBlock freeBig, freeSmall;
+    private readonly Border freeCard = new() { Visibility = Visibility.Collapsed };
+    private readonly Diver freediver = new(Art.B(Art.DiverSuit), Art.B(Art.DiverTanks), freediver: true);
+    private readonly Canvas freeRope = new() { IsHitTestVisible = false };
+    private readonly Ellipse ring = new() { Stroke = Art.B("#FF8FF0DE"), StrokeThickness = RingWidth, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock freeBig = new() { FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+        freeSmall = new() { FontSize = Art.T(10.5), Foreground = Art.B("#FFBFD6E2"), TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
     private const double RingSize = 50, RingWidth = 6;
 
-    private readonly SWPath airArc;
-    private readonly TextBlock ringText;
-    private readonly TextBlock timeText;
-    private readonly TextBlock depthText;
+    private readonly SWPath airArc = new() { StrokeThickness = RingWidth };
+    private readonly TextBlock ringText = new() { FontSize = Art.T(9), FontWeight = FontWeights.Bold, Foreground = Art.B(Lcd), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock timeText = LcdValue();
+    private readonly TextBlock depthText = LcdValue();
     private int shownAir, shownSeconds, shownDepth;
     private const string Lcd = "#FF8FF0DE";
     private const string LcdDim = "#B08FF0DE";
@@ -237,26 +236,26 @@ internal sealed partial class DiveWindow : Window
     private int airShade;
     private const string SlateStarEmpty = "#FF9AA3A8";
 
-    private readonly bool?[] hudStarOn;
+    private readonly bool?[] hudStarOn = new bool?[3];
 
     // --- Game controllers ---
-    private readonly Gamepad pad;
+    private readonly Gamepad pad = new();
     private int signFocus;
     private bool padShown;
     private Action? padA, padB, padLeft, padRight;
 
     // --- The lesson ---
     private Coach? coach;
-    private readonly Border lessonCard;
-    private readonly StackPanel lessonKeys;
-    private readonly TextBlock lessonLine;
-    private readonly Rectangle hudAirRing;
+    private readonly Border lessonCard = new() { Visibility = Visibility.Collapsed };
+    private readonly StackPanel lessonKeys = new() { Orientation = Orientation.Horizontal };
+    private readonly TextBlock lessonLine = new() { FontSize = Art.T(11.5), Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+    private readonly Rectangle hudAirRing = new() { Stroke = Art.B("#FFFFD98A"), StrokeThickness = 2, Visibility = Visibility.Collapsed };
 
     // --- Results ---
-    private readonly Border resultsCard;
+    private readonly Border resultsCard = new() { Visibility = Visibility.Collapsed };
     private Challenge resultsFor;
-    private readonly DispatcherTimer resultsAway;
-    private DispatcherTimer resultsCount;
+    private readonly DispatcherTimer resultsAway = new() { Interval = TimeSpan.FromSeconds(ResultsSeconds) };
+    private DispatcherTimer? resultsCount;
     private const double ResultsSeconds = 25;
 
     // --- Caption buttons and settings ---
@@ -266,15 +265,15 @@ internal sealed partial class DiveWindow : Window
     private const double ButtonWidth = 34, ButtonHeight = 28;
     private const double VolumeTrack = 110;
     public const double ContentTop = 38;
-    private readonly StackPanel caption;
+    private readonly StackPanel caption = new() { Orientation = Orientation.Horizontal };
     private Border settingsButton;
     private Border soundButton;
-    private readonly Border volumeFlyout;
-    private readonly Rectangle volumeFill;
-    private readonly Ellipse volumeThumb;
-    private readonly TextBlock volumeText;
-    private readonly DispatcherTimer volumeHide;
-    private readonly Border settingsCard;
+    private readonly Border volumeFlyout = new() { Visibility = Visibility.Collapsed };
+    private readonly Rectangle volumeFill = new();
+    private readonly Ellipse volumeThumb = new();
+    private readonly TextBlock volumeText = new();
+    private readonly DispatcherTimer volumeHide = new() { Interval = TimeSpan.FromSeconds(2) };
+    private readonly Border settingsCard = new() { Visibility = Visibility.Collapsed };
     private bool confirmNewCave;
     private SettingsTab settingsTab;
     private string helpNews;
@@ -285,7 +284,7 @@ internal sealed partial class DiveWindow : Window
     // --- Icons ---
     private Image iconBubbles, iconMask, iconSnorkel;
     private readonly TranslateTransform iconBob = new();
-    private readonly TransformGroup iconBubblesMove;
+    private readonly TransformGroup iconBubblesMove = new();
 
     // --- Sound ---
     private Sound.LoopHandle? parkSound;
@@ -297,9 +296,9 @@ internal sealed partial class DiveWindow : Window
 
     // --- Updates ---
     private UpdateCheck? updates;
-    private readonly Border versionChip;
-    private readonly Ellipse versionDot;
-    private readonly TextBlock versionText;
+    private readonly Border versionChip = new();
+    private readonly Ellipse versionDot = new() { Width = 7, Height = 7, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock versionText = new() { FontSize = Art.T(9.5), Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center };
     private const string ChipBack = "#900C2B52";
     private const string ChipHover = "#C01E5A6A";
     private const string ChipLit = "#FF1E7B8A";
@@ -474,7 +473,7 @@ internal sealed partial class DiveWindow : Window
         var content = adContent; var middle = adMiddle;
         var wall = new AdWall(ad, path, width: 312,
             volume: AdVolume(), muted: muted,
-            onMute: SetAdsMuted);
+            mutedChanged: SetAdsMuted);
         wall.Done += () =>
         {
             var finished = wall.Finished;
@@ -583,6 +582,6 @@ internal sealed partial class DiveWindow : Window
             : r.Left - (int)Math.Round(w * dpi) + room;
         // The window is only moved: its size, z-order and activation are left as they are.
         Native.SetWindowPos(new WindowInteropHelper(adSide).EnsureHandle(), IntPtr.Zero,
-            x, y, 0, 0, Native.SwpNoSize | Native.SwpNoZOrder | Native.SwpNoActivate);
+            x, y, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOZORDER | Native.SWP_NOACTIVATE);
     }
 }

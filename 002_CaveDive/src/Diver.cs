@@ -260,7 +260,7 @@ internal sealed class Diver
         return leg;
     }
 
-    public void Carry(Treasure t) => Carry(Treasures.Shape(t, target: true));
+    public void Carry(Treasure t) => Carry(Treasures.Shape(t, glow: true));
     /// <summary>
     /// Clearing first keeps at most one carried item; Carried's Visibility is left unchanged, so it
     /// still has to be shown by the caller.
@@ -316,7 +316,7 @@ internal sealed class Diver
     /// The heading is in degrees. The diver mirrors when the heading leaves -90..90 unless flipped
     /// overrides it. ropePull is measured in arm cycles per second, and 0 means no rope.
     /// </summary>
-    public void Show(Point p, double heading, double speed, bool lampOn, double ropePull = 0, bool? flipped = null)
+    public void Show(Point p, double heading = 0, double speed = 0, bool lampOn = false, double ropePull = 0, bool? flipped = null)
     {
         // facing the other way, or explicitly flipped: flip vertically, not horizontally
         flip.ScaleY = (flipped ?? Math.Abs(heading) > 90) ? -1.15 : 1.15;

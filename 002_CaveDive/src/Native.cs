@@ -66,6 +66,8 @@ internal static class Native
     private struct LASTINPUTINFO { public uint cbSize; public uint dwTime; }
 
     public const int VK_LBUTTON = 0x01;
+    public const int VK_SHIFT = 0x10, VK_LEFT = 0x25, VK_UP = 0x26, VK_RIGHT = 0x27, VK_DOWN = 0x28;
+    public const int VK_A = 0x41, VK_D = 0x44, VK_S = 0x53, VK_W = 0x57;
     /// <summary>
     /// The enumeration calls run these callbacks only while they are executing, so local lambdas
     /// passed to them need no stored reference to stay alive.

@@ -45,6 +45,7 @@ internal sealed class Settings
     public List<string> Screens { get; set; } = new();
     public bool CheckForUpdates { get; set; } = true;
     public int ScreenSaverMinutes { get; set; } = 10;
+    public bool AutoSendReports { get; set; }
 
     public bool Breathing { get; set; } = true;
     public double BreathIn { get; set; } = 4;

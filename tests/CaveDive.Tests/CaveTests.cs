@@ -31,4 +31,14 @@ public class CaveTests
         Assert.NotNull(wrecked);
         Assert.Equal(3, wrecked!.Wreck!.Finds.Length);
     }
+
+    [Fact]
+    public void TrailerRouteBetweenTwoSpotsStaysInTheTunnels()
+    {
+        var cave = Cave(11);
+        var route = Trailer.Route(cave, cave.Entry, cave.Lamp);
+        Assert.True(route.Count >= 2);
+        Assert.True((route[^1] - cave.Lamp).Length < 30);
+        foreach (var p in route.Skip(1)) Assert.True(cave.Inside(p) > 0, $"{p} lies in rock");
+    }
 }

@@ -28,3 +28,9 @@ public enum SendLogsOutcome
 
     Failed
 }
+
+/// <summary>
+/// What the player answered in the crash prompt: whether to send, their note and email, and
+/// whether to send such reports from now on without asking.
+/// </summary>
+public sealed record CrashAnswer(bool Send, string Note, string Email, bool AlwaysSend);
