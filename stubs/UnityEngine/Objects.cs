@@ -27,7 +27,12 @@ namespace UnityEngine
         public static void Destroy(Object o)
         {
             if (o is null) return;
-            if (o is GameObject g) { foreach (Transform child in new List<Transform>(g.transform.children)) Destroy(child.gameObject); g.transform.SetParent(null, false); }
+            if (o is GameObject g)
+            {
+                foreach (Transform child in new List<Transform>(g.transform.children)) Destroy(child.gameObject);
+                g.transform.SetParent(null, false);
+                foreach (var part in g.components) part.destroyed = true;
+            }
             if (o is Component c && o is not Transform) c.gameObject.components.Remove(c);
             o.destroyed = true;
         }
@@ -169,6 +174,7 @@ namespace UnityEngine
             get
             {
                 foreach (var c in all) if (c != null && c.enabled && c.gameObject.activeInHierarchy) return c;
+                all.RemoveAll(c => c == null);
                 return null;
             }
         }

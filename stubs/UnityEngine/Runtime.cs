@@ -73,3 +73,12 @@ namespace UnityEngine
         public static void DrawTexture(Rect at, Texture image, ScaleMode mode) { if (image != null) drawn.Add("[" + image.name + "]"); }
     }
 }
+
+namespace UnityEngine
+{
+    public static class AudioListener
+    {
+        /// <summary>The master volume, 0 to 1; nothing is played.</summary>
+        public static float volume { get; set; } = 1f;
+    }
+}
