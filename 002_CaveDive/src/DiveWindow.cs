@@ -474,6 +474,16 @@ internal sealed partial class DiveWindow : Window
         var wall = new AdWall(ad, path, width: 312,
             volume: AdVolume(), muted: muted,
             mutedChanged: SetAdsMuted);
+        wall.Enlarge += (at, from) =>
+        {
+            // The large player takes over the clip and gives it back when it closes.
+            var work = PanelMonitor().rcWork;
+            AdPlayer? player = null;
+            player = new AdPlayer(ad, path, at, from, new Rect(work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top),
+                Native.GetDpiForWindow(hwnd) / 96.0, AdVolume(), adFree.FromStore, OpenAd, () => { player?.Shrink(); OpenRemoveAds(); });
+            player.Done += wall.Resume;
+            player.Show();
+        };
         wall.Done += () =>
         {
             var finished = wall.Finished;

@@ -81,6 +81,14 @@ internal sealed class AdWall : StackPanel
             Child = media,
             Clip = new Media.RectangleGeometry(new(0, 0, width, height), 5, 5)
         };
+        // A click on the picture hands the clip, from where it is, to the large player.
+        picture.Cursor = Cursors.Hand;
+        picture.MouseLeftButtonUp += (_, e) =>
+        {
+            e.Handled = true;
+            media.Pause();
+            Enlarge?.Invoke(media.Position, new Rect(picture.PointToScreen(new()), picture.PointToScreen(new(width, height))));
+        };
         Children.Add(top);
         Children.Add(picture);
         // The clip plays once: reaching its end marks Finished and closes the panel.
@@ -128,6 +136,13 @@ internal sealed class AdWall : StackPanel
 
     /// <summary>Fired once it has faded out, however it was closed.</summary>
     public event Action? Done;
+
+    /// <summary>Its picture was clicked: where the clip was, and the picture's rectangle in
+    /// screen pixels.</summary>
+    public event Action<TimeSpan, Rect>? Enlarge;
+
+    /// <summary>Plays on after the large player gave the clip back.</summary>
+    public void Resume() { if (!closing) media.Play(); }
 
     /// <summary>When an ad panel was last closed.</summary>
     public static DateTime LastClosed { get; private set; }
