@@ -111,7 +111,9 @@ public sealed class App : MonoBehaviour
         float t = Time.time, dt = Time.deltaTime;
         if (strip != null) KeepWindow();
         bool input = Moved();
-        if (!covering && settings.SaverMinutes > 0 && IdleFor() >= settings.SaverMinutes * 60f) { covering = true; placed = false; Build(); }
+        // Not over a locked session, nor while something keeps the screen on (a film).
+        if (!covering && settings.SaverMinutes > 0 && IdleFor() >= settings.SaverMinutes * 60f
+            && (!OnWindows || (!StripWindow.Locked() && !StripWindow.ScreenKeptOn()))) { covering = true; placed = false; Build(); }
         else if (covering && input)
         {
             // Any input ends the saver: the screen saver quits, the strip goes back to its edge.

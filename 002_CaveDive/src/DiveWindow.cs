@@ -219,7 +219,7 @@ internal sealed partial class DiveWindow : Window
     private FreediveWindow? freeWindow;
     private readonly Border freeCard = new() { Visibility = Visibility.Collapsed };
     private readonly Diver freediver = new(Art.B(Art.DiverSuit), Art.B(Art.DiverTanks), freediver: true);
-    private readonly Canvas freeRope = new() { IsHitTestVisible = false };
+    private readonly Canvas freeRope = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
     private readonly Ellipse ring = new() { Stroke = Art.B("#FF8FF0DE"), StrokeThickness = RingWidth, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     private readonly TextBlock freeBig = new() { FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
         freeSmall = new() { FontSize = Art.T(10.5), Foreground = Art.B("#FFBFD6E2"), TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
