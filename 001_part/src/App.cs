@@ -193,17 +193,19 @@ public sealed class App : MonoBehaviour
     private (float fin, float exhale) Breathing(float t)
     {
         var b = settings.Pattern;
-        float cycle = Mathf.Max(0.5f, b.In + b.Hold + b.Out + b.Rest), s = t % cycle;
+        float cycle = Cycle(b), s = t % cycle;
         float fin = s < b.In ? s / Mathf.Max(0.01f, b.In)
                   : s < b.In + b.Hold ? 1f
                   : s < b.In + b.Hold + b.Out ? 1f - (s - b.In - b.Hold) / Mathf.Max(0.01f, b.Out) : 0f;
         return (fin, Mathf.Floor((t - b.In - b.Hold) / cycle) + 1);
     }
 
+    private static float Cycle(Breath b) => Mathf.Max(0.5f, b.In + b.Hold + b.Out + b.Rest);
+
     private string Phase(float t)
     {
         var b = settings.Pattern;
-        float s = t % Mathf.Max(0.5f, b.In + b.Hold + b.Out + b.Rest);
+        float s = t % Cycle(b);
         return s < b.In ? "Breathe in" : s < b.In + b.Hold ? "Hold" : s < b.In + b.Hold + b.Out ? "Breathe out" : "Rest";
     }
 

@@ -59,14 +59,14 @@ internal sealed class FreediveWindow : Window
     public void SetDepth(double m)
     {
         deepest = Math.Max(0, m);
-        Draw(new Size(scene.Width is > 0 ? scene.Width : ActualWidth, scene.Height is > 0 ? scene.Height : ActualHeight));
+        Draw(Drawn);
     }
 
     /// <summary>The freediver at a depth on the rope, turned angleDeg (90 is headfirst down).</summary>
     public void Diver(double depth, double angleDeg, double speed, bool shown = false)
     {
         diver.Root.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
-        var size = new Size(scene.ActualWidth > 0 ? scene.ActualWidth : scene.Width, scene.ActualHeight > 0 ? scene.ActualHeight : scene.Height);
+        var size = Drawn;
         diver.Show(new Point(size.Width / 2 + 3, Top + depth * PerMetre(size)), angleDeg, speed, ropePull: shown && speed > 0 ? speed / 50 : 0);
     }
 
@@ -77,6 +77,9 @@ internal sealed class FreediveWindow : Window
         Draw(size);
         return scene;
     }
+
+    /// <summary>The size the column was last drawn at, or the window's before the first drawing.</summary>
+    private Size Drawn => double.IsNaN(scene.Width) ? new Size(ActualWidth, ActualHeight) : new Size(scene.Width, scene.Height);
 
     private double PerMetre(Size size) => (size.Height - Top - Foot) / Math.Max(10, deepest + 4.5);
 

@@ -173,9 +173,8 @@ namespace UnityEngine
         {
             get
             {
-                foreach (var c in all) if (c != null && c.enabled && c.gameObject.activeInHierarchy) return c;
                 all.RemoveAll(c => c == null);
-                return null;
+                return all.Find(c => c.enabled && c.gameObject.activeInHierarchy);
             }
         }
 

@@ -63,7 +63,7 @@ public static class Player
             Call(app, "OnGUI");
             foreach (var label in GUI.drawn.Where(l => !l.StartsWith("[") && !shown.Contains(l))) output.WriteLine($"[{Time.time:0.00}] {label}");
             shown = new HashSet<string>(GUI.drawn);
-            // Real time is given to the input reader only while there is nothing queued to do.
+            // The first frames wait a moment, so the input reader can queue what is already there.
             if (Time.frameCount < 3) Thread.Sleep(20);
         }
         var code = Application.QuitCode ?? 0;
