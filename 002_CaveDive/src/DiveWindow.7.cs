@@ -489,7 +489,9 @@ internal sealed partial class DiveWindow
     /// <summary>
     /// The card after a dive: what it earned against its target, the air left and the stars, which
     /// light one by one. It closes by itself after ResultsSeconds. A preview, from the launch
-    /// switches, leaves the saved settings alone; random shows a random find in place of the dive's.
+    /// switches, leaves the saved settings alone. The find's picture is always the one the line
+    /// names (the lamp before any dive, the bag with the wreck's finds); the sample cards' random
+    /// changes nothing drawn.
     /// </summary>
     void ShowResults(Challenge dive, string title, string text, string? line, double seconds, double target,
         double air, int stars, bool record = false, bool random = false, bool preview = false)
@@ -497,7 +499,6 @@ internal sealed partial class DiveWindow
         resultsFor = dive;
         if (!preview) { settings.Dives++; settings.Save(); }
         sign.Visibility = Visibility.Collapsed;
-        var ink = Art.B(Ink);
         TextBlock Text(string s, double size, string colour = Ink, bool bold = false) => new()
         {
             Text = s, FontSize = Art.T(size), Foreground = Art.B(colour), TextWrapping = TextWrapping.Wrap,
@@ -514,8 +515,8 @@ internal sealed partial class DiveWindow
             // What came up, with its picture.
             var find = dive switch
             {
-                Challenge.Treasure => Treasures.Shape(random ? Treasures.Pick(null) : treasure ?? Treasure.Lamp, glow: false),
-                Challenge.Shipwreck => random ? Wrecks.Shape((WreckFind)Random.Shared.Next(3), false) : Wrecks.Bag(),
+                Challenge.Treasure => Treasures.Shape(treasure ?? Treasure.Lamp, glow: false),
+                Challenge.Shipwreck => Wrecks.Bag(),
                 _ => null
             };
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 4) };
@@ -577,6 +578,8 @@ internal sealed partial class DiveWindow
     {
         HideResults();
         StartDive(resultsFor);
+        // A dive that couldn't start (no room for the wreck) brings the sign back.
+        if (dive == null) ShowSign("");
     }
 
     static Brush RuledPaper()

@@ -143,7 +143,7 @@ internal sealed partial class DiveWindow : Window
     /// at 144 dpi (1.5) a 1920 px work area becomes 1280 units wide.
     /// </summary>
     private double mainScale = 1, drainScale = 1;
-    private readonly RadialGradientBrush lampMask = new();
+    private readonly RadialGradientBrush lampMask = new() { MappingMode = BrushMappingMode.Absolute };
     private bool startedFromArgs;
     private readonly bool seeCave = Array.IndexOf(App.Args, "--see-cave") >= 0;
 

@@ -127,10 +127,38 @@ public class CrashReportTests : IClassFixture<Services>
             Assert.Contains("the lamp went out", File.ReadAllText(file!));
             await CrashReporter.SendPendingAsync();
             Assert.Empty(CrashReporter.Pending());
-            var stored = Assert.Single(Directory.GetFiles(services.Reports, "*crash.json"));
-            Assert.Contains("the lamp went out", File.ReadAllText(stored));
+            Assert.Single(Directory.GetFiles(services.Reports, "*crash.json"), f => File.ReadAllText(f).Contains("the lamp went out"));
         }
         finally { CrashReporter.Service = null; CrashReporter.Choices = null; }
+    }
+
+    /// <summary>The UI thread while it waits: nothing posted to it runs.</summary>
+    sealed class WaitingUIThread : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
+    [Fact]
+    public void AReportSentWhileTheUIThreadWaitsForItArrives()
+    {
+        ClearPending();
+        CrashReporter.Service = services.Server.Address;
+        try
+        {
+            var file = CrashReporter.Save(new InvalidOperationException("the line snapped"))!;
+            var sent = false;
+            var ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WaitingUIThread());
+                sent = CrashReporter.Send(file, "", "");
+            }) { IsBackground = true };
+            ui.Start();
+            Assert.True(ui.Join(TimeSpan.FromSeconds(10)), "the send waited for the thread that waits for it");
+            Assert.True(sent);
+            Assert.Empty(CrashReporter.Pending());
+            Assert.Single(Directory.GetFiles(services.Reports, "*crash.json"), f => File.ReadAllText(f).Contains("the line snapped"));
+        }
+        finally { CrashReporter.Service = null; }
     }
 
     [Fact]

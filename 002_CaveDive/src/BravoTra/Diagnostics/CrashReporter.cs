@@ -1,9 +1,10 @@
 /*
  * Keeps crash reports and sends them. Crashed saves a report (the error and the recent log) in
  * the log folder and asks through the crash prompt, or sends it at once when the player chose to
- * always send. A report that was not sent stays pending; SendPendingAsync offers the pending ones
- * again. SendLogsAsync sends the recent log with a note, from Settings > Help. Reports go to the
- * report service named by --report-service; with none, nothing is sent and reports stay pending.
+ * always send. A report that could not be sent stays pending, and one the player declines is
+ * dropped; SendPendingAsync offers the pending ones again. SendLogsAsync sends the recent log with
+ * a note, from Settings > Help. Reports go to the report service named by --report-service; with
+ * none, nothing is sent and reports stay pending.
  */
 using System.IO;
 using System.Net.Http;
@@ -38,7 +39,7 @@ public static class CrashReporter
         AppLog.Error("Unhandled exception", error);
         var report = Save(error);
         var settings = Current;
-        if (settings.AutoSendReports && report != null && SendAsync(report, "", "").GetAwaiter().GetResult())
+        if (settings.AutoSendReports && report != null && Send(report, "", ""))
         {
             CrashDialog.Show(new CrashPrompt(CrashPromptMode.CrashAlreadySent, AppName, "", true));
             return;
@@ -46,8 +47,14 @@ public static class CrashReporter
         var answer = CrashDialog.Show(new CrashPrompt(CrashPromptMode.Crash, AppName, report != null ? File.ReadAllText(report) : error.ToString(), settings.AutoSendReports));
         if (answer == null) return;
         Remember(answer.AlwaysSend);
-        if (answer.Send && report != null) SendAsync(report, answer.Note, answer.Email).GetAwaiter().GetResult();
+        if (report == null) return;
+        if (answer.Send) Send(report, answer.Note, answer.Email);
+        else File.Delete(report);
     }
+
+    /// <summary>Sends a report and waits for it on the calling thread, which may be the UI thread:
+    /// the send runs off it, so its awaits never need the thread that waits for them.</summary>
+    internal static bool Send(string file, string note, string email) => Task.Run(() => SendAsync(file, note, email)).GetAwaiter().GetResult();
 
     /// <summary>Writes the report file; null when it could not be written.</summary>
     internal static string? Save(Exception error)
