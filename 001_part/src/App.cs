@@ -7,9 +7,12 @@
  * lands on the turtle; the divers breathe with the settings' pattern when Breathing is on; the
  * divers, the reef and the bubbles step. OnGUI draws the icon, the divers' caption, the breathing
  * guide and what was photographed. Keys change the reef's own settings, which are saved at once;
- * Escape goes back to the panel (exit code 10), Q quits both. As the saver (--saver) it ends on
- * the first input; in the strip it becomes the saver after SaverMinutes idle and comes back on
- * input. Args is the command line; Ceiling the highest a swimmer's centre may go at a place.
+ * Escape goes back to the panel (exit code 10), Q quits both. The window never has the keyboard on
+ * Windows, so a press on the icon opens a menu that does the same by mouse. Whichever way the
+ * player quits, the settings are saved and the window let go. As the saver (--saver) it ends on
+ * the first input; in the strip it becomes the saver after SaverMinutes idle, under the panel's
+ * conditions, and comes back on input. Args is the command line; Ceiling the highest a swimmer's
+ * centre may go at a place.
  */
 using System;
 using System.Collections.Generic;
@@ -31,6 +34,9 @@ public sealed class App : MonoBehaviour
     /// <summary>The exit code that asks the panel to come back.</summary>
     public const int BackToPanel = 10;
     private const float CameraY = -0.15f, CameraBack = 7f;
+    /// <summary>The menu's entries run down from MenuTop in rows, in columns as wide as MenuColumn.</summary>
+    private const float MenuLeft = 56f, MenuTop = 8f, MenuColumn = 180f, MenuRow = 22f;
+    private static readonly Rect IconAt = new Rect(8, 8, 40, 40);
 
     private ReefSettings settings;
     private StripWindow strip;
@@ -40,7 +46,7 @@ public sealed class App : MonoBehaviour
     private Bubbles bubbles;
     private readonly List<DiverBrain> divers = new();
     private System.Random rng;
-    private bool saverOnly, covering, placed;
+    private bool saverOnly, covering, placed, menuOpen, letGo;
     private float builtAspect, snapUntil, inputMark;
     private string snapped = "";
     private Vector3 mouseMark;
@@ -111,9 +117,11 @@ public sealed class App : MonoBehaviour
         float t = Time.time, dt = Time.deltaTime;
         if (strip != null) KeepWindow();
         bool input = Moved();
-        // Not over a locked session, nor while something keeps the screen on (a film).
+        // As the panel's saver: not with CAVEDIVE_SAVER=0, over a locked session, while something
+        // keeps the screen on (a film) or while a program runs full screen.
         if (!covering && settings.SaverMinutes > 0 && IdleFor() >= settings.SaverMinutes * 60f
-            && (!OnWindows || (!StripWindow.Locked() && !StripWindow.ScreenKeptOn()))) { covering = true; placed = false; Build(); }
+            && Environment.GetEnvironmentVariable("CAVEDIVE_SAVER") != "0"
+            && (!OnWindows || (!StripWindow.Locked() && !StripWindow.ScreenKeptOn() && !StripWindow.SomethingFullScreen()))) { covering = true; placed = false; Build(); }
         else if (covering && input)
         {
             // Any input ends the saver: the screen saver quits, the strip goes back to its edge.
@@ -155,7 +163,10 @@ public sealed class App : MonoBehaviour
         if (covering) strip.KeepCovering(); else strip.Place(settings);
     }
 
-    /// <summary>A press on the reef: the turtle gets photographed, anywhere else a diver swims there.</summary>
+    /// <summary>
+    /// A press on the reef: the icon opens or closes the menu, and an open menu takes the press;
+    /// otherwise the turtle gets photographed, anywhere else a diver swims there.
+    /// </summary>
     private void Press()
     {
         Vector2 at;
@@ -169,6 +180,16 @@ public sealed class App : MonoBehaviour
         {
             if (!Input.GetMouseButtonDown(0)) return;
             at = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+        }
+        if (IconAt.Contains(at)) { menuOpen = !menuOpen; return; }
+        if (menuOpen)
+        {
+            // An entry does what it names; a press beside the menu closes it.
+            var entries = Menu();
+            for (int i = 0; i < entries.Count; i++)
+                if (MenuEntryAt(i).Contains(at)) { entries[i].press((at.x - MenuEntryAt(i).x) / MenuColumn); return; }
+            menuOpen = false;
+            return;
         }
         var diver = divers.OrderBy(d => Mathf.Abs(d.At.x - ToWorld(at).x)).First();
         if (world.Turtle.At is Vector3 turtle && (ToScreen(turtle) - at).magnitude < Screen.height * 0.25f && diver.PhotoTurtle()) return;
@@ -209,20 +230,21 @@ public sealed class App : MonoBehaviour
         return s < b.In ? "Breathe in" : s < b.In + b.Hold ? "Hold" : s < b.In + b.Hold + b.Out ? "Breathe out" : "Rest";
     }
 
-    /// <summary>The reef's own settings, from the keyboard, saved at once.</summary>
-    private void ChangeSettings()
+    /// <summary>The reef's own settings, from the keyboard or the menu's key, saved at once.</summary>
+    private void ChangeSettings(KeyCode? pressed = null)
     {
+        bool Down(KeyCode key) => pressed == null ? Input.GetKeyDown(key) : pressed == key;
         bool changed = true;
-        if (Input.GetKeyDown(KeyCode.B)) settings.Breathing = !settings.Breathing;
-        else if (Input.GetKeyDown(KeyCode.G)) settings.GuideAt = Next(settings.GuideAt, "Left", "Center", "Right");
-        else if (Input.GetKeyDown(KeyCode.S)) { settings.Surface = Next(settings.Surface, "Ocean", "Tank", "None"); Build(); }
-        else if (Input.GetKeyDown(KeyCode.E)) { settings.Edge = settings.Edge == "Bottom" ? "Top" : "Bottom"; placed = false; }
-        else if (Input.GetKeyDown(KeyCode.W)) { settings.Wallpaper = !settings.Wallpaper; placed = false; }
-        else if (Input.GetKeyDown(KeyCode.R)) { settings.MakeRoom = !settings.MakeRoom; placed = false; }
-        else if (Input.GetKeyDown(KeyCode.M)) settings.Muted = !settings.Muted;
-        else if (Input.GetKeyDown(KeyCode.UpArrow)) settings.SoundLevel = Mathf.Min(100, settings.SoundLevel + 10);
-        else if (Input.GetKeyDown(KeyCode.DownArrow)) settings.SoundLevel = Mathf.Max(0, settings.SoundLevel - 10);
-        else if (Input.GetKeyDown(KeyCode.O)) { settings.Opacity = settings.Opacity >= 100 ? 30 : Mathf.Min(100, settings.Opacity + 10); strip?.Opacity(settings.Opacity / 100f); }
+        if (Down(KeyCode.B)) settings.Breathing = !settings.Breathing;
+        else if (Down(KeyCode.G)) settings.GuideAt = Next(settings.GuideAt, "Left", "Center", "Right");
+        else if (Down(KeyCode.S)) { settings.Surface = Next(settings.Surface, "Ocean", "Tank", "None"); Build(); }
+        else if (Down(KeyCode.E)) { settings.Edge = settings.Edge == "Bottom" ? "Top" : "Bottom"; placed = false; }
+        else if (Down(KeyCode.W)) { settings.Wallpaper = !settings.Wallpaper; placed = false; }
+        else if (Down(KeyCode.R)) { settings.MakeRoom = !settings.MakeRoom; placed = false; }
+        else if (Down(KeyCode.M)) settings.Muted = !settings.Muted;
+        else if (Down(KeyCode.UpArrow)) settings.SoundLevel = Mathf.Min(100, settings.SoundLevel + 10);
+        else if (Down(KeyCode.DownArrow)) settings.SoundLevel = Mathf.Max(0, settings.SoundLevel - 10);
+        else if (Down(KeyCode.O)) { settings.Opacity = settings.Opacity >= 100 ? 30 : Mathf.Min(100, settings.Opacity + 10); strip?.Opacity(settings.Opacity / 100f); }
         else changed = false;
         if (!changed) return;
         AudioListener.volume = settings.Volume;
@@ -231,11 +253,47 @@ public sealed class App : MonoBehaviour
 
     private static string Next(string now, params string[] all) => all[(Array.IndexOf(all, now) + 1) % all.Length];
 
+    private static string OnOff(bool on) => on ? "On" : "Off";
+
+    /// <summary>
+    /// The icon's menu: what each entry shows, with the setting's value now, and what a press on
+    /// it does, given how far across the entry it landed (0 to 1). The settings do what their keys do.
+    /// </summary>
+    private List<(string text, Action<float> press)> Menu() => new List<(string, Action<float>)>
+    {
+        ("Back to Cave Dive", _ => Quit(BackToPanel)),
+        ("Quit", _ => Quit(0)),
+        ("Breathing: " + OnOff(settings.Breathing), _ => ChangeSettings(KeyCode.B)),
+        ("Guide: " + settings.GuideAt, _ => ChangeSettings(KeyCode.G)),
+        ("Surface: " + settings.Surface, _ => ChangeSettings(KeyCode.S)),
+        ("Edge: " + settings.Edge, _ => ChangeSettings(KeyCode.E)),
+        ("Wallpaper: " + OnOff(settings.Wallpaper), _ => ChangeSettings(KeyCode.W)),
+        ("Make room: " + OnOff(settings.MakeRoom), _ => ChangeSettings(KeyCode.R)),
+        ("Sound: " + (settings.Muted ? "Muted" : "On"), _ => ChangeSettings(KeyCode.M)),
+        // The minus stands early in the label and the plus past the value.
+        ($"Volume: - {settings.SoundLevel}% +", across => ChangeSettings(across < 0.4f ? KeyCode.DownArrow : KeyCode.UpArrow)),
+        ($"Opacity: {settings.Opacity}%", _ => ChangeSettings(KeyCode.O)),
+    };
+
+    /// <summary>Where menu entry i lies: down a column as far as the strip's height allows, then the next column.</summary>
+    private static Rect MenuEntryAt(int i)
+    {
+        int rows = Mathf.Max(1, (int)((Screen.height - MenuTop) / MenuRow));
+        return new Rect(MenuLeft + i / rows * MenuColumn, MenuTop + i % rows * MenuRow, MenuColumn, MenuRow);
+    }
+
     private void OnGUI()
     {
         float t = Time.time, h = Screen.height;
         GUI.color = Color.white;
-        IconMotion.Draw(new Rect(8, 8, 40, 40), Color.white, t);
+        IconMotion.Draw(IconAt, Color.white, t);
+        if (menuOpen)
+        {
+            // The open menu stands in place of the caption, the photo and the guide.
+            var entries = Menu();
+            for (int i = 0; i < entries.Count; i++) GUI.Label(MenuEntryAt(i), entries[i].text);
+            return;
+        }
         foreach (var d in divers.Where(d => d.Signing != Diver3D.Signal.None && d.SignShown > 0.5f).Take(1))
         {
             var (name, meaning) = DiverBrain.Meaning(d.Signing);
@@ -272,9 +330,20 @@ public sealed class App : MonoBehaviour
     /// <summary>Back to the panel (BackToPanel) or quit both (0): the settings saved, the window let go.</summary>
     private void Quit(int code)
     {
-        settings.Save();
         strip?.Leaving(code);
-        strip?.Release();
+        LetGo();
         Application.Quit(code);
+    }
+
+    /// <summary>Unity quits the player: after Quit, or when the panel closes the window as it closes, or at sign-out.</summary>
+    private void OnApplicationQuit() => LetGo();
+
+    /// <summary>Saves the settings and lets the window go (the app bar's room given back, the wallpaper left), once.</summary>
+    private void LetGo()
+    {
+        if (letGo) return;
+        letGo = true;
+        settings.Save();
+        strip?.Release();
     }
 }

@@ -1,8 +1,9 @@
 // Stands in for Unity's player, and plays its part only: it creates a GameObject with the reef's
 // App, calls Start, then Update and OnGUI each frame at a fixed frame time with Time advanced,
-// until Application.Quit or the given number of seconds. Input comes as lines: "click X Y"
-// (pixels from the top left), "key NAME" (a KeyCode name) and "wait SECONDS". It prints what
-// Debug.Log and GUI labels show when they change, and returns Application.Quit's code.
+// until Application.Quit or the given number of seconds, then OnApplicationQuit as Unity does.
+// Input comes as lines: "click X Y" (pixels from the top left), "key NAME" (a KeyCode name) and
+// "wait SECONDS". It prints what Debug.Log and GUI labels show when they change, and returns
+// Application.Quit's code.
 using System.Reflection;
 using UnityEngine;
 
@@ -66,6 +67,7 @@ public static class Player
             // The first frames wait a moment, so the input reader can queue what is already there.
             if (Time.frameCount < 3) Thread.Sleep(20);
         }
+        Call(app, "OnApplicationQuit");
         var code = Application.QuitCode ?? 0;
         output.WriteLine($"[{Time.time:0.00}] exit {code}");
         return code;

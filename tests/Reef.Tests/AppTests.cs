@@ -96,6 +96,20 @@ public class AppTests
     }
 
     [Fact]
+    public void TheIconsMenuSavesASettingAndGoesBackToThePanelWithoutSendingADiver()
+    {
+        FreshSettings("""{"Breathing": true}""");
+        // The icon, then the menu's third entry (Breathing, y 52 to 74) and its first (Back to Cave Dive).
+        var (code, shown) = Play("wait 1\nclick 28 28\nwait 0.5\nclick 100 60\nwait 10\nclick 100 20\n", "--seconds", "15");
+        Assert.Equal(App.BackToPanel, code);
+        Assert.Contains("Back to Cave Dive", shown);
+        Assert.Contains("Breathing: Off", shown);
+        Assert.Contains("\"Breathing\": false", File.ReadAllText(SettingsFile));
+        // Those presses lie over the reef's left end, some 7.5 left of the middle: no diver went.
+        Assert.DoesNotContain(Divers(), d => d.localPosition.x < -6.5f);
+    }
+
+    [Fact]
     public void TheSaverBuildsTheTallerReefAndEndsOnInput()
     {
         FreshSettings();
@@ -109,6 +123,13 @@ public class AppTests
     public void TheStripBecomesTheSaverWhenIdleAndComesBackOnInput()
     {
         FreshSettings("""{"ScreenSaverMinutes": 1.0}""");
+        Environment.SetEnvironmentVariable("CAVEDIVE_SAVER", "0");
+        try
+        {
+            Play("", "--seconds", "62");
+            Assert.True(Camera.main.fieldOfView < 15);
+        }
+        finally { Environment.SetEnvironmentVariable("CAVEDIVE_SAVER", null); }
         var (code, _) = Play("wait 61\nclick 100 100\nwait 1\nkey Escape\n", "--seconds", "70");
         Assert.Equal(App.BackToPanel, code);
         Assert.True(Camera.main.fieldOfView < 15);
