@@ -187,7 +187,10 @@ public sealed class App : MonoBehaviour
             // An entry does what it names; a press beside the menu closes it.
             var entries = Menu();
             for (int i = 0; i < entries.Count; i++)
-                if (MenuEntryAt(i).Contains(at)) { entries[i].press((at.x - MenuEntryAt(i).x) / MenuColumn); return; }
+            {
+                var entry = MenuEntryAt(i);
+                if (entry.Contains(at)) { entries[i].press((at.x - entry.x) / entry.width); return; }
+            }
             menuOpen = false;
             return;
         }

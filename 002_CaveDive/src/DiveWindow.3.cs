@@ -444,13 +444,13 @@ internal sealed partial class DiveWindow : Window
                 startedFromArgs = true;
                 ShowResults(Challenge.Shipwreck, "Shipwreck dive",
                     "All three are up! The bell says she was the Marigold, 1789.",
-                    "Bell, compass, spyglass", 281, 260, 36, 2, random: true, preview: true);
+                    "Bell, compass, spyglass", 281, 260, 36, 2, preview: true);
             }
             else if (!startedFromArgs && Array.Exists(App.Args, a => a == "--results"))
             {
                 startedFromArgs = true;
                 ShowResults(Challenge.Treasure, "Treasure dive", "The lamp is up!", "The lamp",
-                    205, 190, ContentTop, 2, random: true, preview: true);
+                    205, 190, ContentTop, 2, preview: true);
             }
         });
     }

@@ -490,11 +490,10 @@ internal sealed partial class DiveWindow
     /// The card after a dive: what it earned against its target, the air left and the stars, which
     /// light one by one. It closes by itself after ResultsSeconds. A preview, from the launch
     /// switches, leaves the saved settings alone. The find's picture is always the one the line
-    /// names (the lamp before any dive, the bag with the wreck's finds); the sample cards' random
-    /// changes nothing drawn.
+    /// names (the lamp before any dive, the bag with the wreck's finds).
     /// </summary>
     void ShowResults(Challenge dive, string title, string text, string? line, double seconds, double target,
-        double air, int stars, bool record = false, bool random = false, bool preview = false)
+        double air, int stars, bool record = false, bool preview = false)
     {
         resultsFor = dive;
         if (!preview) { settings.Dives++; settings.Save(); }
