@@ -61,9 +61,10 @@ public sealed class Diver3D
     private float waveT;
     /// <summary>
     /// Seconds the current sign has been held up past a lift of 0.6; it drops back to 0 as soon as
-    /// the hand lowers.
+    /// the hand lowers or another sign takes its place.
     /// </summary>
     private float signT;
+    private Signal signHeld;
 
     /// <summary>
     /// The parent's transform is not changed. All the offsets below are in Body's local space,
@@ -277,7 +278,8 @@ public sealed class Diver3D
         // SmoothStep eases the blend, so a SignUp of 0.5 stays 0.5 but values near 0 or 1 change
         // slowly. Every rest-to-target blend below uses this lift.
         float lift = Mathf.SmoothStep(0, 1, pose.SignUp);
-        signT = lift > 0.6f ? signT + dt : 0f;
+        signT = lift > 0.6f && pose.Sign == signHeld ? signT + dt : 0f;
+        signHeld = pose.Sign;
         // World back and up written as body-local directions, so hand targets built from them stay
         // level in the world whatever the body's tilt.
         var aft = body.InverseTransformDirection(Vector3.back).normalized;

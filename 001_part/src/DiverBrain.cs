@@ -151,10 +151,10 @@ public sealed class DiverBrain
           else
           {
             if (watching != null) Set(Doing.Watch, pointed ? R(9f, 14f) : R(6, 13));
+            else Set(Doing.Hover, pointed ? 5 : R(2, 5));
             // A requested photo is held back 1.2 seconds after arrival, so the flash comes once
             // the diver has settled into Watch.
             if (photoWanted) nextFlash = t + 1.2f;
-            else Set(Doing.Hover, pointed ? 5 : R(2, 5));
             pointed = false;
           }
         }

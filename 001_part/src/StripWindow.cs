@@ -174,14 +174,14 @@ public sealed class StripWindow
 			return;
 
 		// No title bar, and hidden so it never appears between being made and being placed.
-		SetWindowLongPtr(hwnd, GWL_STYLE, new IntPtr(WS_POPUP | VisibleStyle | WS_CLIPCHILDREN));
+		SetWindowLongPtr(hwnd, GWL_STYLE, WS_POPUP | VisibleStyle | WS_CLIPCHILDREN);
 		ShowWindow(hwnd, SW_HIDE);
 
 		// Never taking focus, and layered from the start at alpha 0. The first real opacity then goes out on its own.
 		IntPtr ex = GetWindowLongPtr(hwnd, GWL_EXSTYLE);
 		// The existing extended bits are kept, and only the two flags are ORed in.
 		long bits = ex.ToInt64();
-		SetWindowLongPtr(hwnd, GWL_EXSTYLE, new IntPtr(bits | WS_EX_NOACTIVATE | WS_EX_LAYERED));
+		SetWindowLongPtr(hwnd, GWL_EXSTYLE, bits | WS_EX_NOACTIVATE | WS_EX_LAYERED);
 		SetLayeredWindowAttributes(hwnd, 0, 0, LWA_ALPHA);
 		// Recording 0 makes a later Opacity(0) a no-op and gives Reapply a known starting point.
 		opacity = 0;
@@ -387,7 +387,7 @@ public sealed class StripWindow
 
 		// Child style goes on before reparenting; VisibleStyle keeps a revealed window visible
 		// through the restyle.
-		SetWindowLongPtr(hwnd, GWL_STYLE, new IntPtr(WS_CHILD | VisibleStyle | WS_CLIPCHILDREN));
+		SetWindowLongPtr(hwnd, GWL_STYLE, WS_CHILD | VisibleStyle | WS_CLIPCHILDREN);
 		SetParent(hwnd, workerw);
 		Reapply();
 
@@ -411,7 +411,7 @@ public sealed class StripWindow
 
 		// A zero parent makes it a top-level window again.
 		SetParent(hwnd, IntPtr.Zero);
-		SetWindowLongPtr(hwnd, GWL_STYLE, new IntPtr(WS_POPUP | VisibleStyle | WS_CLIPCHILDREN));
+		SetWindowLongPtr(hwnd, GWL_STYLE, WS_POPUP | VisibleStyle | WS_CLIPCHILDREN);
 		Reapply();
 
 		// What the window had drawn on the wallpaper stays there until the wallpaper is redrawn.
@@ -563,7 +563,7 @@ public sealed class StripWindow
 		long bits = current.ToInt64();
 
 		if ((bits & WS_EX_LAYERED) == 0)
-			SetWindowLongPtr(hwnd, GWL_EXSTYLE, new IntPtr(bits | WS_EX_LAYERED));
+			SetWindowLongPtr(hwnd, GWL_EXSTYLE, bits | WS_EX_LAYERED);
 
 		// Alpha stays within 1 to 254: stored 0 becomes 1, 1 becomes 254, and 0.5 becomes 128 + 1
 		// = 129.
@@ -595,7 +595,7 @@ public sealed class StripWindow
 			if (a >= 1f)
 				return;
 
-			SetWindowLongPtr(hwnd, GWL_EXSTYLE, new IntPtr(bits | WS_EX_LAYERED));
+			SetWindowLongPtr(hwnd, GWL_EXSTYLE, bits | WS_EX_LAYERED);
 		}
 
 		// Values outside 0 to 1 are clamped; 0.5 gives 128.
@@ -827,14 +827,29 @@ public sealed class StripWindow
 	private static extern int GetClassName(IntPtr h, StringBuilder s, int n);
 
 	/// <summary>
-	/// Pointer-sized style values pass through IntPtr unchanged on both 32-bit and 64-bit
-	/// processes.
+	/// 32-bit user32 exports only GetWindowLongW and SetWindowLongW, so the pointer size picks the
+	/// entry point. Style bits go in as a long, since a 32-bit IntPtr cannot hold WS_POPUP.
 	/// </summary>
+	private static IntPtr GetWindowLongPtr(IntPtr h, int i)
+		=> IntPtr.Size == 8 ? GetWindowLongPtr64(h, i) : new IntPtr(GetWindowLong32(h, i));
+
+	private static void SetWindowLongPtr(IntPtr h, int i, long v)
+	{
+		if (IntPtr.Size == 8) SetWindowLongPtr64(h, i, new IntPtr(v));
+		else SetWindowLong32(h, i, unchecked((int)v));
+	}
+
 	[DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-	private static extern IntPtr GetWindowLongPtr(IntPtr h, int i);
+	private static extern IntPtr GetWindowLongPtr64(IntPtr h, int i);
+
+	[DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+	private static extern int GetWindowLong32(IntPtr h, int i);
 
 	[DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
-	private static extern IntPtr SetWindowLongPtr(IntPtr h, int i, IntPtr v);
+	private static extern IntPtr SetWindowLongPtr64(IntPtr h, int i, IntPtr v);
+
+	[DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+	private static extern int SetWindowLong32(IntPtr h, int i, int v);
 
 	[DllImport("user32.dll", EntryPoint = "SetWindowPos")]
 	private static extern bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int cx, int cy, uint flags);

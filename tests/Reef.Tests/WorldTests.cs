@@ -56,6 +56,26 @@ public class WorldTests
     }
 
     [Fact]
+    public void ADiverWatchesTheSightItSwamToOnItsOwn()
+    {
+        // With this rng the diver picks a sight, swims there and makes no sign on arrival.
+        var reef = Build(7, 16f);
+        var rng = new System.Random(1);
+        var diver = new DiverBrain(reef, new Bubbles(reef, rng), new DiverLook(), rng, new Vector3(0, reef.FloorAt(0) + 0.5f, 0.3f));
+        var head = TestData.Named(TestData.Named(diver.Body.Root, "Body")[0], "Head")[0];
+        float turned = 0;
+        for (int i = 0; i < 30 * 20; i++)
+        {
+            diver.Step(1 / 30f, i / 30f, null);
+            Assert.NotEqual(Diver3D.Signal.Look, diver.Signing);
+            var ahead = head.localRotation * Vector3.right;
+            turned = Mathf.Max(turned, Mathf.Atan2(-ahead.z, ahead.x) * Mathf.Rad2Deg);
+        }
+        // Only a diver watching a sight turns its head toward it.
+        Assert.True(turned > 10, $"head turned {turned}");
+    }
+
+    [Fact]
     public void TheTurtleWaitsThenCrossesAndIsSeenOnlyWhileCrossing()
     {
         var reef = Build(9);
