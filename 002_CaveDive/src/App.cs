@@ -4,6 +4,7 @@
  * logged and handed to the crash flow. A plain static class, so the logic that reads Args loads
  * without WPF.
  */
+using System.Globalization;
 using System.Windows;
 using BravoTra.Diagnostics;
 
@@ -18,6 +19,11 @@ internal static class App
     public static int Main(string[] args)
     {
         Args = args;
+        // The drawings build their path data from numbers, and WPF reads path data the invariant
+        // way: numbers are formatted with its '.' whatever the user's culture, which keeps the rest.
+        var culture = (CultureInfo)CultureInfo.CurrentCulture.Clone();
+        culture.NumberFormat = CultureInfo.InvariantCulture.NumberFormat;
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = culture;
         AppLog.Init("CaveDive");
         AppLog.Info($"Cave Dive {UpdateCheck.Running} starting");
         CrashReporter.Service = DiveWindow.ArgAfter("--report-service");

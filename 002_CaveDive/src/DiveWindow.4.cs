@@ -159,11 +159,11 @@ internal sealed partial class DiveWindow : Window
         if (newsNote == null) return;
         var show = sign.IsVisible && signNews.Text.Length > 0;
         // The fade from 0 to 1 over 250 ms runs only when the note goes from hidden to shown, not
-        // on every refresh.
+        // on every refresh. It starts from 0 itself, since the last fade still holds the opacity at 1.
         if (show && newsNote.Visibility != Visibility.Visible)
         {
             newsNote.Opacity = 0;
-            newsNote.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(250)));
+            newsNote.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250)));
         }
         newsNote.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         ShowAd();

@@ -88,7 +88,7 @@ internal static class Trailer
         var seed = SeedArg(0);
         DiveCave cave = null!;
         // A seed given by hand is used without the length check. Otherwise seeds 1 to 399 are
-        // tried in turn, and if none fits, the last cave generated is kept.
+        // tried in turn, and if none fits, the last cave generated is kept with its seed, 399.
         if (seed != 0)
             cave = DiveCave.Generate([Screen], Panel, entrance, seed, wreck);
         else for (seed = 1; seed < 400; seed++)
@@ -99,7 +99,7 @@ internal static class Trailer
             var enough = !wreck
                 ? cave.BellPath is > 950 and < 1300
                 : cave.Wreck is not null && (cave.Wreck.Origin - entrance).Length is > 500 and < 900;
-            if (enough) break;
+            if (enough || seed == 399) break;
         }
         AppLog.Info($"Trailer: {shot} in the cave of seed {seed}");
 

@@ -89,10 +89,11 @@ internal static class AnimatedIcon
             // The text file holds comma-separated hold times in whole milliseconds. An empty file
             // or a non-integer value throws FormatException or OverflowException, which is caught
             // below, and the still icon is kept.
-            List<TimeSpan>? held = Application.GetResourceStream(
+            using var timing = Application.GetResourceStream(
                     new Uri("pack://application:,,,/Ads/Anim/" + name + ".txt"))
-                is { } list
-                    ? [.. new StreamReader(list.Stream).ReadToEnd().Split(',')
+                is { } list ? new StreamReader(list.Stream) : null;
+            List<TimeSpan>? held = timing != null
+                    ? [.. timing.ReadToEnd().Split(',')
                         .Select(t => TimeSpan.FromMilliseconds(int.Parse(t.Trim())))]
                     : null;
 
