@@ -159,7 +159,8 @@ internal sealed partial class DiveWindow : Window
         if (newsNote == null) return;
         var show = sign.IsVisible && signNews.Text.Length > 0;
         // The fade from 0 to 1 over 250 ms runs only when the note goes from hidden to shown, not
-        // on every refresh. It starts from 0 itself, since the last fade still holds the opacity at 1.
+        // on every refresh. The animation starts from 0 itself, since the last fade still holds
+        // the opacity at 1 over the local value.
         if (show && newsNote.Visibility != Visibility.Visible)
         {
             newsNote.Opacity = 0;
