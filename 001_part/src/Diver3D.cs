@@ -159,15 +159,15 @@ public sealed class Diver3D
                   Matrix4x4.Translate(new Vector3(0.247f, 0.013f, 0)));
 
         // mask strap around the head
-        var skirt = new List<Vector3>();
+        var strap = new List<Vector3>();
         // The strap is an open arc of 25 points from 0.32π to 1.68π around x 0.10. That leaves a
         // gap of about 115 degrees facing +x, where the mask frame sits instead.
         for (var i = 0; i <= 24; i++)
         {
             float a = Mathf.PI * 0.32f + Mathf.PI * 1.36f * i / 24f;
-            skirt.Add(new Vector3(0.10f + Mathf.Cos(a) * 0.122f, 0.012f, Mathf.Sin(a) * 0.112f));
+            strap.Add(new Vector3(0.10f + Mathf.Cos(a) * 0.122f, 0.012f, Mathf.Sin(a) * 0.112f));
         }
-        skull.Add(Part.Tube(skirt, Part.Taper(skirt.Count, 0.012f, 0.012f), Part.Hex("#202428"), 6));
+        skull.Add(Part.Tube(strap, Part.Taper(strap.Count, 0.012f, 0.012f), Part.Hex("#202428"), 6));
 
         // eyes and brows
         for (var side = -1; side <= 1; side += 2)
@@ -485,9 +485,8 @@ public sealed class Diver3D
                 tip[i] = Joint(finger[i], new Vector3(0.030f, 0, 0), "Tip");
                 Mats.Show(Part.Rod(Vector3.zero, new Vector3(i == 3 ? 0.018f : 0.025f, 0, 0), 0.0078f, look.Skin, 6, true).ToMesh("tip"), Mats.Soft, tip[i], "shape");
             }
-            // The product reduces to 0.035 × side, which puts the thumb on the opposite side of y
-            // from the first finger.
-            thumb = Joint(wrist, new Vector3(0.03f, 0.035f * -side * -1, -0.008f), "Thumb");
+            // The thumb sits on the opposite side of y from the first finger.
+            thumb = Joint(wrist, new Vector3(0.03f, 0.035f * side, -0.008f), "Thumb");
             Mats.Show(Part.Rod(Vector3.zero, new Vector3(0.028f, 0, 0), 0.0095f, look.Skin, 6, true).ToMesh("thumb"), Mats.Soft, thumb, "shape");
             thumbTip = Joint(thumb, new Vector3(0.028f, 0, 0), "Thumb tip");
             Mats.Show(Part.Rod(Vector3.zero, new Vector3(0.022f, 0, 0), 0.0088f, look.Skin, 6, true).ToMesh("thumb tip"), Mats.Soft, thumbTip, "shape");
@@ -606,13 +605,13 @@ public sealed class Diver3D
                 new Vector2(0.60f, 0.05f),  new Vector2(0.56f, 0.13f), new Vector2(0.02f, 0.06f),
             }, q => Color.Lerp(look.Fins, look.Fins * 0.8f, q.x / 0.6f));          // q.x runs from the boot to the tip
             // Opposite sign per leg, so both fins sweep outward.
-            var blade2 = Quaternion.Euler(Mathf.Sign(at.z) * 35, 0, 0);     // swept outward
+            var sweep = Quaternion.Euler(Mathf.Sign(at.z) * 35, 0, 0);     // swept outward
             // The blade is turned 90 degrees about x. The two rods below run at z ±0.065 to ±0.13,
             // matching the blade's outline edges once it lies flat.
-            var raker = new Part().Add(blade, Matrix4x4.Rotate(Quaternion.Euler(90, 0, 0)));
-            raker.Add(Part.Rod(new Vector3(0.05f, 0, -0.065f), new Vector3(0.56f, 0, -0.13f), 0.012f, look.Fins * 0.85f, 5, true));
-            raker.Add(Part.Rod(new Vector3(0.05f, 0, 0.065f), new Vector3(0.56f, 0, 0.13f), 0.012f, look.Fins * 0.85f, 5, true));
-            foot.Add(raker, Matrix4x4.Rotate(blade2));
+            var fin = new Part().Add(blade, Matrix4x4.Rotate(Quaternion.Euler(90, 0, 0)));
+            fin.Add(Part.Rod(new Vector3(0.05f, 0, -0.065f), new Vector3(0.56f, 0, -0.13f), 0.012f, look.Fins * 0.85f, 5, true));
+            fin.Add(Part.Rod(new Vector3(0.05f, 0, 0.065f), new Vector3(0.56f, 0, 0.13f), 0.012f, look.Fins * 0.85f, 5, true));
+            foot.Add(fin, Matrix4x4.Rotate(sweep));
             Mats.Show(foot.ToMesh("fin"), Mats.TwoSided, ankle, "shape");
         }
 

@@ -69,7 +69,7 @@ public sealed class DiverBrain
   float R(float a, float b) { return a + (float)rng.NextDouble() * (b - a); }
 
   // Swim straight to a point and look over the sight nearest it, if any, to photograph it.
-  int tried;
+  int greetings;
   public void GoTo(Vector3 p)
   {
     // A sight counts only within 0.6 of p on both x and y, the nearest in x winning; with none,
@@ -172,8 +172,8 @@ public sealed class DiverBrain
         if (reef.Turtle.At is Vector3 now && until > 0)
         {
           // Aims 0.9 behind the turtle along its direction, 0.25 lower and 0.5 nearer the front.
-          Vector3 ahead = new Vector3(now.x - reef.Turtle.Direction * 0.9f, now.y - 0.25f, now.z - 0.5f);
-          Vector3 want = Clamp(ahead) - at;
+          Vector3 spot = new Vector3(now.x - reef.Turtle.Direction * 0.9f, now.y - 0.25f, now.z - 0.5f);
+          Vector3 want = Clamp(spot) - at;
           // Photographing means getting there: kick harder.
           float cap = turtleWanted ? 0.77f : 0.48f;
           // Speed is 0.8 per unit of distance up to the cap, so the diver eases in, and it stops
@@ -196,8 +196,8 @@ public sealed class DiverBrain
           // Mirror the other diver: same height, a little to one side, facing the way
           // they are going. When they stop, glancing at each other reads as a buddy check.
           float mine = Mathf.Abs(Buddy.Heading) > 0.02f ? Mathf.Sign(Buddy.Heading) : 0f;
-          Vector3 ahead = Buddy.At + new Vector3(-mine * 0.8f, 0.18f, 0.5f);
-          Vector3 want = Clamp(ahead) - at;
+          Vector3 spot = Buddy.At + new Vector3(-mine * 0.8f, 0.18f, 0.5f);
+          Vector3 want = Clamp(spot) - at;
           v = want.magnitude < 0.08f ? Vector3.zero : want.normalized * Mathf.Min(Brisk * 1.4f, want.magnitude * 0.7f);
           faceYaw = mine != 0 ? FaceToward(Buddy.At.x + mine * 2f) : FaceToward(Buddy.At.x);
         }
@@ -238,19 +238,19 @@ public sealed class DiverBrain
     bool showing = doing == Doing.Greet && until > 0.9f && Mathf.Abs(yaw - 90) < 25;
     signUp = Mathf.MoveTowards(signUp, showing ? 1 : 0, dt * 2.2f);
     headTurn += ((doing == Doing.Watch && watching != null ? 12 : 0) - headTurn) * Mathf.Min(1, dt * 2f);
-    float tadpole = 0;
+    float bob = 0;
     if (breath != null)
     {
       // With outside breath timing the body bobs with fin and bubbles follow each new exhale
       // value; without it the diver breathes on its own 4 to 5.5 second timer.
-      tadpole = (breath.Value.fin - 0.5f) * 0.05f;
+      bob = (breath.Value.fin - 0.5f) * 0.05f;
       if (breath.Value.exhale != lastOut) { lastOut = breath.Value.exhale; bubbles.Breath(Body.MouthAt); }
     }
     else if (t > nextBreath) { bubbles.Breath(Body.MouthAt); nextBreath = t + R(4, 5.5f); }
     // Chance dt × 0.6 per frame gives roughly 0.6 drifting bubbles per second near the diver.
     if (rng.NextDouble() < dt * 0.6) bubbles.Drift(at + new Vector3(R(-1.5f, 1.5f), R(-0.5f, 0.2f), R(-0.3f, 0.8f)));
 
-    Body.Root.localPosition = at + new Vector3(0, tadpole + Mathf.Sin(t * 0.6f) * 0.015f, 0);
+    Body.Root.localPosition = at + new Vector3(0, bob + Mathf.Sin(t * 0.6f) * 0.015f, 0);
     Body.Root.localRotation = Quaternion.Euler(0, yaw, pitch);
     float s = vel.magnitude;
     Body.Apply(new Diver3D.Pose
@@ -333,8 +333,8 @@ public sealed class DiverBrain
   {
     // The loose per-frame clamp lets the diver come within SwimReach of the edges, while targets
     // stay 1 inside them.
-    float inx = loose ? SwimReach : 1f;
-    float x = Mathf.Clamp(p.x, reef.Left + inx, reef.Right - inx);
+    float margin = loose ? SwimReach : 1f;
+    float x = Mathf.Clamp(p.x, reef.Left + margin, reef.Right - margin);
     float z = Mathf.Clamp(p.z, -0.45f, 1.2f);
     float floor = reef.FloorAt(x, z) + 0.36f;
     // Loose clamping widens the ceiling allowance from 0.3 to 0.66 as signUp rises; targets use
@@ -345,9 +345,9 @@ public sealed class DiverBrain
   }
   Diver3D.Signal PickSign()
   {
-    // With --greet, tried cycles through all five signs in order and the look sign points to a
+    // With --greet, greetings cycles through all five signs in order and the look sign points to a
     // random side.
-    if (greetOften) { pointX = rng.Next(2) == 0 ? -1 : 1; return new[] { Diver3D.Signal.Ok, Diver3D.Signal.Shaka, Diver3D.Signal.Wave, Diver3D.Signal.Look, Diver3D.Signal.Turtle }[tried++ % 5]; }
+    if (greetOften) { pointX = rng.Next(2) == 0 ? -1 : 1; return new[] { Diver3D.Signal.Ok, Diver3D.Signal.Shaka, Diver3D.Signal.Wave, Diver3D.Signal.Look, Diver3D.Signal.Turtle }[greetings++ % 5]; }
     int r = rng.Next(4);
     // Otherwise Ok comes on two of four rolls and Shaka and Wave on one each; Look and Turtle are
     // shown only through Show.

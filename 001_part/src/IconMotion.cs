@@ -50,9 +50,9 @@ public static class IconMotion
         if (bubbles != null && visible > 0)
         {
             float bubble = s * BubblesSide * grow;
-            var at2 = new Vector2(at.x + s * BubblesX, at.y + s * (BubblesY - Rise * rise));
+            var bubblesAt = new Vector2(at.x + s * BubblesX, at.y + s * (BubblesY - Rise * rise));
             GUI.color = new Color(tint.r, tint.g, tint.b, tint.a * visible);
-            GUI.DrawTexture(new Rect(at2.x - bubble / 2, at2.y - bubble / 2, bubble, bubble),
+            GUI.DrawTexture(new Rect(bubblesAt.x - bubble / 2, bubblesAt.y - bubble / 2, bubble, bubble),
                             bubbles, ScaleMode.StretchToFill);
         }
 

@@ -124,11 +124,11 @@ public sealed class Part
             for (int i = 0; i <= lon; i++)
             {
                 float ph = Mathf.PI * 2 * i / lon;
-                // cp raises a value to a power but keeps its sign. An exponent of 1 gives an
+                // SignedPow raises a value to a power but keeps its sign. An exponent of 1 gives an
                 // ellipsoid, and exponents below 1 push points out toward box corners, since
-                // cp(0.5, 0.5) ≈ 0.71.
-                float w = cp(Mathf.Cos(th), depthRound);
-                Vector3 v = new(r.x * cp(Mathf.Sin(th), depthRound), r.y * w * cp(Mathf.Sin(ph), round), r.z * w * cp(Mathf.Cos(ph), round));
+                // SignedPow(0.5, 0.5) ≈ 0.71.
+                float w = SignedPow(Mathf.Cos(th), depthRound);
+                Vector3 v = new(r.x * SignedPow(Mathf.Sin(th), depthRound), r.y * w * SignedPow(Mathf.Sin(ph), round), r.z * w * SignedPow(Mathf.Cos(ph), round));
                 p.Vert(v, Vector3.zero, Color.Lerp(bottom, top, (v.y / r.y + 1) / 2));
             }
         }
@@ -151,7 +151,7 @@ public sealed class Part
         for (int i = 0; i < p.N.Count; i++) p.N[i] = p.N[i] == Vector3.zero ? p.V[i].normalized : p.N[i].normalized;
         return p;
     }
-    internal static float cp(float v, float e) => Mathf.Sign(v) * Mathf.Pow(Mathf.Abs(v), e);
+    internal static float SignedPow(float v, float e) => Mathf.Sign(v) * Mathf.Pow(Mathf.Abs(v), e);
 
     // ── Tubes ───────────────────────────────────────────────────────────
     // A ring of `sides` vertices at every point, each vertex with its own
@@ -245,9 +245,9 @@ public sealed class Part
     }
 
     // Quadratic Bézier from a to b, bent toward c.
-    public static System.Collections.Generic.List<Vector3> Curve(Vector3 a, Vector3 c, Vector3 b, int steps = 6)
+    public static List<Vector3> Curve(Vector3 a, Vector3 c, Vector3 b, int steps = 6)
     {
-        var q = new System.Collections.Generic.List<Vector3>();
+        var q = new List<Vector3>();
         for (int i = 0; i <= steps; i++)
         {
             float t = (float)i / steps;

@@ -14,6 +14,6 @@ internal static class PartExtensions
 		var list = new List<Vector2>(a);
 		list.AddRange(b);
 
-		return (list);
+		return list;
 	}
 }

@@ -191,31 +191,31 @@ public sealed class ReefWorld
         var warm = Part.Hex("#E8C98A"); var pale = Part.Hex("#EEE0BC"); var gray = Part.Hex("#BDB39C"); var pink = Part.Hex("#E2C2AE");
         // The seabed's own stream, so sand detail never shifts the coral and fish picked with rng.
         var sand = new System.Random(seed ^ 0x5A4D);
-        float gs(float a, float b) => a + (float)sand.NextDouble() * (b - a);
-        float o1 = gs(0, 100), o2 = gs(0, 100), o3 = gs(0, 100);
+        float S(float a, float b) => a + (float)sand.NextDouble() * (b - a);
+        float o1 = S(0, 100), o2 = S(0, 100), o3 = S(0, 100);
         // Half-height grows linearly from z = -7: Height/2 at z 0, the full Height at z 7.
-        float gt(float z) => Height / 2f * (z + 7f) / 7f;                 // the view's half-height, at depth z
+        float Half(float z) => Height / 2f * (z + 7f) / 7f;                 // the view's half-height, at depth z
         // The view bottom, tilted by tan(π/120) ≈ 0.026 per unit depth. For Height 1.3, cameraY
         // -0.15 and z 1.3, it gives -0.15 + 0.217 - 0.771 ≈ -0.70.
-        float gu(float z) => cameraY + (z + 7f) * Mathf.Tan((float)Math.PI / 120f) - gt(z); // the view's bottom edge, at depth z
+        float ViewBottom(float z) => cameraY + (z + 7f) * Mathf.Tan(Mathf.PI / 120f) - Half(z); // the view's bottom edge, at depth z
         // Four Perlin layers over the base colour. The clamps let each tint show only where its
         // noise passes a threshold, for example gray only where the noise exceeds 0.6.
-        Color gv(float x, float z) => Color.Lerp(Color.Lerp(Color.Lerp(Color.Lerp(light, warm, Mathf.Clamp01(Mathf.PerlinNoise(x * 0.35f + o1, z) * 1.6f - 0.5f) * 0.7f),
+        Color SandColour(float x, float z) => Color.Lerp(Color.Lerp(Color.Lerp(Color.Lerp(light, warm, Mathf.Clamp01(Mathf.PerlinNoise(x * 0.35f + o1, z) * 1.6f - 0.5f) * 0.7f),
                 pale, Mathf.Clamp01(Mathf.PerlinNoise(x * 0.8f + o2, z * 2f) * 1.8f - 0.9f)),
             gray, Mathf.Clamp01(Mathf.PerlinNoise(x * 0.50f + o3, z + 5f) * 2f - 1.2f) * 0.8f),
             pink, Mathf.Clamp01(Mathf.PerlinNoise(x * 1.3f + o1, z + 9f) * 2.2f - 1.5f) * 0.6f);
         var p = new Part();
         // Four jittered bands — the back bank is both higher and bumpier, so they read as
         // nested slopes.
-        (float z, float amp)[] lv = { (5.5f, .11f), (3.4f, .08f), (1.3f, .05f), (-0.9f, .025f) };
-        foreach (var (bz, bamp) in lv)
+        (float z, float amp)[] bands = { (5.5f, .11f), (3.4f, .08f), (1.3f, .05f), (-0.9f, .025f) };
+        foreach (var (bz, bamp) in bands)
         {
             // Base sits the band's fraction of full height above the view bottom. For z 5.5 at
             // Height 1.3, by ≈ 1.16 and the base lies 0.255 above the bottom edge. The skirt depth
             // h reaches 0.8 × by below it.
-            float by = gt(bz), b = gu(bz) + by * 2f * bamp, h = by * .8f;
+            float by = Half(bz), b = ViewBottom(bz) + by * 2f * bamp, h = by * .8f;
             // The bank is added before its mesh is built, so banks[^1] below is this bank.
-            banks.Add(new Bank(bz, b, by, gs(0, 6.3f), gs(0, 6.3f), gs(0, 6.3f), gs(.25f, .5f), gs(.9f, 1.6f)));
+            banks.Add(new Bank(bz, b, by, S(0, 6.3f), S(0, 6.3f), S(0, 6.3f), S(.25f, .5f), S(.9f, 1.6f)));
             int start = p.V.Count;
             // n counts the columns sampled every 0.2 from Left-4 to Right+4, so the banks run past
             // both view edges.
@@ -228,12 +228,12 @@ public sealed class ReefWorld
                 p.V.Add(new Vector3(x, y, bz + .25f));                       // lit top
                 p.V.Add(new Vector3(x, y - .03f * by, bz));                  // side (shadow)
                 // The base drops below the view's bottom edge, so no gap shows under a bank.
-                p.V.Add(new Vector3(x, gu(bz) - h, bz));                     // base
+                p.V.Add(new Vector3(x, ViewBottom(bz) - h, bz));                     // base
                 var facing = new Vector3(0, .85f, -.5f).normalized;
                 p.N.Add(Vector3.up); p.N.Add(facing); p.N.Add(Vector3.back);
                 // The side and base darken 25% and 85% toward the same brown, shading each bank
                 // from top to foot.
-                var c = gv(x, bz); p.C.Add(c); p.C.Add(Color.Lerp(c, Part.Hex("#9C845A"), .25f)); p.C.Add(Color.Lerp(c, Part.Hex("#9C845A"), .85f));
+                var c = SandColour(x, bz); p.C.Add(c); p.C.Add(Color.Lerp(c, Part.Hex("#9C845A"), .25f)); p.C.Add(Color.Lerp(c, Part.Hex("#9C845A"), .85f));
                 p.UV.Add(Vector2.zero); p.UV.Add(Vector2.zero); p.UV.Add(Vector2.zero);
             }
             for (int i = 0; i < n - 1; i++)
@@ -250,46 +250,46 @@ public sealed class ReefWorld
         {
             if (b.Z > 4f) continue;                       // no detail on the towering back bank
             // closer = more of the same things: density grows toward the camera
-            float counP = b.Z < 0 ? 1.4f : b.Z < 2 ? 1f : .5f;
-            for (float dx = Left - 1f + gs(0, .6f); dx < Right + 1f; dx += gs(.15f, .9f) / counP)
+            float density = b.Z < 0 ? 1.4f : b.Z < 2 ? 1f : .5f;
+            for (float dx = Left - 1f + S(0, .6f); dx < Right + 1f; dx += S(.15f, .9f) / density)
             {
                 // Items sit 0.03–0.22 behind the bank's depth and just under its top, so they read
                 // as lying on the sand.
-                float dz = b.Z + gs(.03f, .22f), dy = SandTop(b, dx) - .004f;
+                float dz = b.Z + S(.03f, .22f), dy = SandTop(b, dx) - .004f;
                 // Kind bands: under 0.5 a pebble, to 0.72 a sea star, to 0.88 a sliver, and above
                 // that sea grass on banks with Z > 0. On the front bank the top band places
                 // nothing.
-                float kind = gs(0, 1f);
+                float kind = S(0, 1f);
                 if (kind < .5f)
                 {
                     // pebble
                     var c = Part.Hex(new[] { "#8E8A82", "#A69378", "#C9C2B2", "#6E6A66", "#B8A58A" }[sand.Next(5)]);
-                    var r = gs(.012f, .032f);
-                    p.Add(Part.Ellipsoid(new Vector3(r * gs(1f, 1.6f), r * gs(.5f, .8f), r), c, c * .8f, 8, 5),
-                        Matrix4x4.TRS(new Vector3(dx, dy, dz), Quaternion.Euler(0, gs(0, 180), 0), Vector3.one));
+                    var r = S(.012f, .032f);
+                    p.Add(Part.Ellipsoid(new Vector3(r * S(1f, 1.6f), r * S(.5f, .8f), r), c, c * .8f, 8, 5),
+                        Matrix4x4.TRS(new Vector3(dx, dy, dz), Quaternion.Euler(0, S(0, 180), 0), Vector3.one));
                 }
                 else if (kind < .72f)
                 {
                     // sea star — small, pale, an occasional visitor
                     var c = Part.Hex(new[] { "#F2E8DA", "#F0D2C2", "#EADCC0", "#E8C8B8" }[sand.Next(4)]);
-                    var r = gs(.012f, .024f);
+                    var r = S(.012f, .024f);
                     p.Add(Part.Ellipsoid(new Vector3(r * 1.3f, r * .35f, r), c, c * .85f, 8, 4),
-                        Matrix4x4.TRS(new Vector3(dx, dy + r * .2f, dz), Quaternion.Euler(gs(-15, 15), gs(0, 180), gs(-20, 20)), Vector3.one));
+                        Matrix4x4.TRS(new Vector3(dx, dy + r * .2f, dz), Quaternion.Euler(S(-15, 15), S(0, 180), S(-20, 20)), Vector3.one));
                 }
                 else if (kind < .88f)
                 {
                     // a pale sliver lying on the sand
                     var c = Part.Hex(new[] { "#E6E0D2", "#D8D0C0", "#EAD8C8" }[sand.Next(3)]);
-                    var len = gs(.03f, .07f); var ang = gs(0f, 6.3f);
+                    var len = S(.03f, .07f); var ang = S(0f, 6.3f);
                     // Direction ang is in the horizontal plane, with depth halved and a slight
                     // upward tilt of 0.05–0.3. The whole vector is scaled to len.
-                    var tip = new Vector3(Mathf.Cos(ang), gs(.05f, .3f), Mathf.Sin(ang) * .5f) * len;
-                    p.Add(Part.Rod(new Vector3(dx, dy, dz), new Vector3(dx, dy, dz) + tip, gs(.005f, .009f), c, 5, true));
+                    var tip = new Vector3(Mathf.Cos(ang), S(.05f, .3f), Mathf.Sin(ang) * .5f) * len;
+                    p.Add(Part.Rod(new Vector3(dx, dy, dz), new Vector3(dx, dy, dz) + tip, S(.005f, .009f), c, 5, true));
                 }
                 else if (b.Z > 0)
                 {
                     // sea grass — gets sparse further off
-                    SeaGrass(p, new Vector3(dx, dy, dz), gs, sand);
+                    SeaGrass(p, new Vector3(dx, dy, dz), S, sand);
                 }
             }
         }
@@ -358,12 +358,11 @@ public sealed class ReefWorld
         for (float x = Left - 1f + R(0, 1.5f); x < Right + 2; )                // mid: table reefs
         {
             float w = R(1.3f, 3.2f) * vk; float z = R(1.9f, 2.8f); float hh = Half(z);
-            // Despite its name, from becomes Head's top. In the saver, one head in four rises to
-            // 0.45–0.65 of the full height and the rest stay at 0.15–0.4. In-app they reach
-            // 0.22–0.62.
-            float vx = x + w / 2f; float from = bottom - 0.1f + hh * 2f * (k > 1 ? (rng.Next(4) == 0 ? R(0.45f, 0.65f) : R(0.15f, 0.4f)) : R(0.22f, 0.62f));
+            // The head's top: in the saver, one head in four rises to 0.45–0.65 of the full height
+            // and the rest stay at 0.15–0.4. In-app they reach 0.22–0.62.
+            float vx = x + w / 2f; float top = bottom - 0.1f + hh * 2f * (k > 1 ? (rng.Next(4) == 0 ? R(0.45f, 0.65f) : R(0.15f, 0.4f)) : R(0.22f, 0.62f));
             var p = At(vx);
-            p.Add(Head(vx, z, w, 0.55f, -hh * 1.3f, from, true, out var surf));
+            p.Add(Head(vx, z, w, 0.55f, -hh * 1.3f, top, true, out var surf));
             // table coral on top, mixed in scale with small anemones
             for (int i = 0, n = (int)((5 + w * 4.5f) * (k > 1 ? 1.4f : 1)); i < n; i++)
             {
@@ -414,9 +413,9 @@ public sealed class ReefWorld
             float z = R(-1.7f, -1.1f); float hh = Half(z);
             float w = R(1.0f, 2.2f) * vk; float vx = x;
             // The carpet top sits 8–30% of the view's full height above its bottom edge.
-            var from = -hh + hh * 2f * R(0.08f, 0.3f);               // a thin, low slab
+            var top = -hh + hh * 2f * R(0.08f, 0.3f);               // a thin, low slab
             var p = At(vx);
-            p.Add(Head(vx, z, w, 0.40f, -hh * 1.3f, from, true, out var surf));
+            p.Add(Head(vx, z, w, 0.40f, -hh * 1.3f, top, true, out var surf));
             for (int i = 0, n = (int)((5 + w * 4) * (k > 1 ? 1.5f : 1)); i < n; i++)
             {
                 float cx = vx + R(-.85f, .85f) * w / 2f;
@@ -521,7 +520,7 @@ public sealed class ReefWorld
         for (int j = 1; j <= 4; j++)
         {
             // Ties sit at 1/4.6 to 4/4.6 of the fan height, about 0.22h to 0.87h.
-            float f = j / 4.6f; float r = h * f - 0;
+            float f = j / 4.6f; float r = h * f;
             // Each tie arcs from (±0.72r, 0.7r) through a control point at 1.25r.
             fan.Add(Part.Ribbon(Part.Curve(new Vector3(-r * 0.72f, r * 0.7f, 0), new Vector3(0, r * 1.25f, 0), new Vector3(r * 0.72f, r * 0.7f, 0), 8),
                 Part.Taper(9, 0.014f, 0.014f), col));
@@ -709,19 +708,19 @@ public sealed class ReefWorld
         var light = Color.Lerp(col, Color.white, 0.35f);
         // Maps profile coordinates, given as fractions of the height, onto the x-y plane scaled by
         // h.
-        Vector3 at2(float x, float y) => new Vector3(x * h, y * h, 0);
+        Vector3 Profile(float x, float y) => new Vector3(x * h, y * h, 0);
         // Tail, curling down into its little hook.
-        var tail = new List<Vector3> { at2(0, .42f), at2(-.03f, .30f), at2(-.02f, .18f), at2(.03f, .10f), at2(.10f, .08f), at2(.12f, .14f), at2(.08f, .17f) };
+        var tail = new List<Vector3> { Profile(0, .42f), Profile(-.03f, .30f), Profile(-.02f, .18f), Profile(.03f, .10f), Profile(.10f, .08f), Profile(.12f, .14f), Profile(.08f, .17f) };
         // The tail tapers from 0.045h to 0.015h along its seven points.
         c.Add(Part.Tube(tail, Part.Taper(tail.Count, 0.045f * h, 0.015f * h), col, 6));
         // Trunk: a curve from the top of the tail out and up to the neck.
-        var trunk = Part.Curve(at2(0, .4f), at2(.14f, .62f), at2(.03f, .84f), 6);
+        var trunk = Part.Curve(Profile(0, .4f), Profile(.14f, .62f), Profile(.03f, .84f), 6);
         c.Add(Part.Tube(trunk, new[] { .05f, .075f, .085f, .08f, .07f, .06f, .05f }.Select(k => k * h).ToArray(), col, 8));  // 7 values for the 7 points
-        c.Add(Part.Ellipsoid(new Vector3(.06f * h, .12f * h, .055f * h), light, col, 8, 6), Matrix4x4.Translate(at2(.08f, .6f)));      // the brood pouch, one side
+        c.Add(Part.Ellipsoid(new Vector3(.06f * h, .12f * h, .055f * h), light, col, 8, 6), Matrix4x4.Translate(Profile(.08f, .6f)));      // the brood pouch, one side
         // Head: an oval on top of the trunk, the snout reaching out before it.
-        c.Add(Part.Ellipsoid(new Vector3(.07f * h, .06f * h, .05f * h), col, 8, 6), Matrix4x4.Translate(at2(.06f, .88f)));
-        c.Add(Part.Rod(at2(.10f, .87f), at2(.24f, .80f), .022f * h, col, 6, true));               // snout
-        c.Add(Part.Ellipsoid(new Vector3(.025f * h, .04f * h, .025f * h), col, 6, 4), Matrix4x4.Translate(at2(.03f, .95f)));  // crown nub
+        c.Add(Part.Ellipsoid(new Vector3(.07f * h, .06f * h, .05f * h), col, 8, 6), Matrix4x4.Translate(Profile(.06f, .88f)));
+        c.Add(Part.Rod(Profile(.10f, .87f), Profile(.24f, .80f), .022f * h, col, 6, true));               // snout
+        c.Add(Part.Ellipsoid(new Vector3(.025f * h, .04f * h, .025f * h), col, 6, 4), Matrix4x4.Translate(Profile(.03f, .95f)));  // crown nub
         foreach (var s in new[] { -1f, 1f })
             c.Add(Part.Ellipsoid(Vector3.one * 0.016f * h, Part.Hex("#101418"), 6, 4), Matrix4x4.Translate(new Vector3(.09f * h, .9f * h, s * .045f * h)));  // eyes
         // Dorsal fin on the back, in the lighter tone.

@@ -16,13 +16,13 @@ public sealed class School
     private readonly ReefWorld reef;
     private readonly Vector3 home;
     /// <summary>
-    /// Per member: radius is the orbit's half-width in x and speed its half-depth in z, squash the
-    /// bob height, spin the angular rate with its sign as direction, knock a start angle, height a
+    /// Per member: radius is the orbit's half-width in x and depth its half-depth in z, bob the
+    /// bob's height, spin the angular rate with its sign as direction, start the start angle, height a
     /// fixed offset from the middle.
     /// </summary>
-    private readonly List<(Transform t, float radius, float squash, float speed, float spin, float knock, float height)> members = new();
+    private readonly List<(Transform t, float radius, float bob, float depth, float spin, float start, float height)> members = new();
     /// <summary>
-    /// Highest a member gets above the middle plus 0.06; height 0.1 with squash 0.3 gives 0.46.
+    /// Highest a member gets above the middle plus 0.06; height 0.1 with bob 0.3 gives 0.46.
     /// </summary>
     private readonly float reach;
     /// <summary>
@@ -60,8 +60,8 @@ public sealed class School
             members.Add((g.transform, 0.35f + N() * 0.8f, 0.12f + N() * 0.35f, 0.2f + N() * 0.5f,
                         (0.4f + N() * 0.6f) * (rng.Next(2) * 2 - 1), N() * 6.3f,
                         (N() - 0.5f) * 0.35f));
-            reach = Mathf.Max(reach, members[^1].height + members[^1].squash + 0.06f);
-            below = Mathf.Max(below, members[^1].squash - members[^1].height + 0.06f);
+            reach = Mathf.Max(reach, members[^1].height + members[^1].bob + 0.06f);
+            below = Mathf.Max(below, members[^1].bob - members[^1].height + 0.06f);
         }
     }
 
@@ -99,19 +99,19 @@ public sealed class School
                              reef.FloorAt(middle.x, middle.z) + 0.05f + below);
         middle += (goal - middle) * Mathf.Min(1, dt * 0.6f);
 
-        foreach (var (m, radius, squash, speed, spin, knock, height) in members)
+        foreach (var (m, radius, bob, depth, spin, start, height) in members)
         {
-            float o = t * spin + knock;
-            // x and z trace an ellipse with half-widths radius and speed, while y bobs at 1.3
+            float o = t * spin + start;
+            // x and z trace an ellipse with half-widths radius and depth, while y bobs at 1.3
             // times the orbit rate.
             m.localPosition = middle + new Vector3(Mathf.Cos(o) * radius,
-                                height + Mathf.Sin(o * 1.3f) * squash, Mathf.Sin(o) * speed);
+                                height + Mathf.Sin(o * 1.3f) * bob, Mathf.Sin(o) * depth);
             // Tangent to the orbit, so each member points the way it is swimming.
-            var dir = new Vector3(-Mathf.Sin(o) * radius, 0f, Mathf.Cos(o) * speed) *
+            var dir = new Vector3(-Mathf.Sin(o) * radius, 0f, Mathf.Cos(o) * depth) *
                       Mathf.Sign(spin);
             // LookRotation puts +z along the tangent and the extra -90° yaw brings the mesh's +x
             // there instead, the way Fish faces at yaw 0; the tangent is never zero because radius
-            // and speed are both positive.
+            // and depth are both positive.
             m.localRotation = Quaternion.LookRotation(dir) * Quaternion.Euler(0, -90, 0);
         }
     }

@@ -159,15 +159,15 @@ public sealed class StripWindow
 		EnumWindows((h, _) => {
 			GetWindowThreadProcessId(h, out uint owner);
 			if (owner != pid)
-				return (true);
+				return true;
 
 			var name = new StringBuilder(64);
 			GetClassName(h, name, name.Capacity);
 			if (name.ToString() != "UnityWndClass")
-				return (true);
+				return true;
 
 			hwnd = h;
-			return (false);
+			return false;
 		}, IntPtr.Zero);
 
 		if (hwnd == IntPtr.Zero)
@@ -178,9 +178,8 @@ public sealed class StripWindow
 		ShowWindow(hwnd, SW_HIDE);
 
 		// Never taking focus, and layered from the start at alpha 0. The first real opacity then goes out on its own.
-		IntPtr ex = GetWindowLongPtr(hwnd, GWL_EXSTYLE);
 		// The existing extended bits are kept, and only the two flags are ORed in.
-		long bits = ex.ToInt64();
+		long bits = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
 		SetWindowLongPtr(hwnd, GWL_EXSTYLE, bits | WS_EX_NOACTIVATE | WS_EX_LAYERED);
 		SetLayeredWindowAttributes(hwnd, 0, 0, LWA_ALPHA);
 		// Recording 0 makes a later Opacity(0) a no-op and gives Reapply a known starting point.
@@ -195,7 +194,7 @@ public sealed class StripWindow
 	{
 		get
 		{
-			return (revealed ? SWP_SHOWWINDOW : 0);
+			return revealed ? SWP_SHOWWINDOW : 0;
 		}
 	}
 
@@ -204,7 +203,7 @@ public sealed class StripWindow
 	{
 		get
 		{
-			return (revealed ? WS_VISIBLE : 0);
+			return revealed ? WS_VISIBLE : 0;
 		}
 	}
 
@@ -247,7 +246,7 @@ public sealed class StripWindow
 		GetDpiForMonitor(handle, MDT_EFFECTIVE_DPI, out uint dpi, out uint _);
 		// A failed DPI query leaves the height unscaled.
 		if (dpi == 0)
-			dpi = 96;
+			dpi = USER_DEFAULT_SCREEN_DPI;
 
 		// The setting is clamped to 90 to 260 before scaling: 120 at 144 DPI gives 120 * 144 / 96
 		// = 180 pixels, and 400 at 96 DPI gives 260.
@@ -318,7 +317,7 @@ public sealed class StripWindow
 				appBar = true;
 			}
 
-			data.uEdge = (uint)(top ? ABE_TOP : ABE_BOTTOM);
+			data.uEdge = top ? ABE_TOP : ABE_BOTTOM;
 			// The query starts from the whole monitor on the chosen edge, and the shell trims it
 			// to clear bars already docked there.
 			data.rc = info.rcMonitor;
@@ -434,7 +433,7 @@ public sealed class StripWindow
 	{
 		var progman = FindWindow("Progman", null);
 		if (progman == IntPtr.Zero)
-			return (IntPtr.Zero);
+			return IntPtr.Zero;
 
 		// Asks Progman for a WorkerW behind the icons; without this there is none.
 		SendMessageTimeout(progman, WM_SPAWN_WORKER, IntPtr.Zero, IntPtr.Zero, SMTO_NORMAL, 1000, out _);
@@ -445,7 +444,7 @@ public sealed class StripWindow
 		// A WorkerW that is a child of Progman is used directly.
 		var worker = FindWindowEx(progman, IntPtr.Zero, "WorkerW", null);
 		if (worker != IntPtr.Zero)
-			return (worker);
+			return worker;
 
 		// Otherwise the top-level window holding SHELLDLL_DefView is found and the next top-level
 		// WorkerW after it is taken; enumeration stops at the first hit, and zero comes back when
@@ -559,8 +558,7 @@ public sealed class StripWindow
 	/// <summary>Restores the layered style and opacity after the window has been restyled or reparented.</summary>
 	private void Reapply()
 	{
-		IntPtr current = GetWindowLongPtr(hwnd, GWL_EXSTYLE);
-		long bits = current.ToInt64();
+		long bits = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
 
 		if ((bits & WS_EX_LAYERED) == 0)
 			SetWindowLongPtr(hwnd, GWL_EXSTYLE, bits | WS_EX_LAYERED);
@@ -586,8 +584,7 @@ public sealed class StripWindow
 
 		opacity = a;
 
-		IntPtr current = GetWindowLongPtr(hwnd, GWL_EXSTYLE);
-		long bits = current.ToInt64();
+		long bits = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
 
 		// Made layered only when there is something translucent to do.
 		if ((bits & WS_EX_LAYERED) == 0)
@@ -622,9 +619,9 @@ public sealed class StripWindow
 		// ALTERNATE fill: where the outline crosses itself, overlapping areas alternate between
 		// inside and outside.
 		var all = CreatePolygonRgn(edge, edge.Length, ALTERNATE);
-		foreach (var keep_ in keep)
+		foreach (var rect in keep)
 		{
-			var hole = CreateRectRgn(keep_.Left, keep_.Top, keep_.Right, keep_.Bottom);
+			var hole = CreateRectRgn(rect.Left, rect.Top, rect.Right, rect.Bottom);
 			// Each rectangle is ORed into the shape and its temporary region deleted right away;
 			// only the combined region remains.
 			CombineRgn(all, all, hole, RGN_OR);
@@ -660,7 +657,7 @@ public sealed class StripWindow
 	{
 		// cbSize must be filled in before the call; on failure 0 is returned.
 		var last = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf<LASTINPUTINFO>() };
-		return (GetLastInputInfo(ref last) ? last.dwTime : 0);
+		return GetLastInputInfo(ref last) ? last.dwTime : 0;
 	}
 
 	/// <summary>Whether the current session is locked.</summary>
@@ -672,15 +669,15 @@ public sealed class StripWindow
 		{
 			// 25 is WTSSessionInfoEx.
 			if (!WTSQuerySessionInformationW(IntPtr.Zero, -1, 25, out buffer, out uint bytes) || bytes < 20)
-				return (false);
+				return false;
 
 			// Level 1, whose session flags sit at 16; 0 there is a locked session.
-			return (Marshal.ReadInt32(buffer, 0) == 1 && Marshal.ReadInt32(buffer, 16) == 0);
+			return Marshal.ReadInt32(buffer, 0) == 1 && Marshal.ReadInt32(buffer, 16) == 0;
 		}
 		catch (Exception)
 		{
 			// Any failure, such as a missing export, counts as not locked.
-			return (false);
+			return false;
 		}
 		finally
 		{
@@ -703,14 +700,14 @@ public sealed class StripWindow
 	{
 		// A status of 0 is success; the 4-byte output is an execution-state mask, and only the
 		// display-required bit is checked.
-		return (CallNtPowerInformation(SYSTEM_EXECUTION_STATE, IntPtr.Zero, 0, out uint status, 4) == 0 && (status & ES_DISPLAY_REQUIRED) != 0);
+		return CallNtPowerInformation(SYSTEM_EXECUTION_STATE, IntPtr.Zero, 0, out uint status, 4) == 0 && (status & ES_DISPLAY_REQUIRED) != 0;
 	}
 
 	/// <summary>User notification state: busy, a fullscreen D3D app, or presentation mode.</summary>
 	public static bool SomethingFullScreen()
 	{
 		// A nonzero result from the query counts as not fullscreen.
-		return (SHQueryUserNotificationState(out int state) == 0 && (state == QUNS_BUSY || state == QUNS_RUNNING_D3D_FULL_SCREEN || state == QUNS_PRESENTATION_MODE));
+		return SHQueryUserNotificationState(out int state) == 0 && (state == QUNS_BUSY || state == QUNS_RUNNING_D3D_FULL_SCREEN || state == QUNS_PRESENTATION_MODE);
 	}
 
 	/// <summary>
@@ -749,7 +746,7 @@ public sealed class StripWindow
 	public bool WatchFullScreen()
 	{
 		if (hwnd == IntPtr.Zero)
-			return (false);
+			return false;
 
 		bool full = SomethingFullScreen();
 		// Acts only on a change, so polling every frame does not repeat ShowWindow calls; the
@@ -763,12 +760,12 @@ public sealed class StripWindow
 				ShowWindow(hwnd, full ? SW_HIDE : SW_SHOWNOACTIVATE);
 		}
 
-		return (full);
+		return full;
 	}
 
 	private static bool Same(RECT a, RECT b)
 	{
-		return (a.Left == b.Left && a.Top == b.Top && a.Right == b.Right && a.Bottom == b.Bottom);
+		return a.Left == b.Left && a.Top == b.Top && a.Right == b.Right && a.Bottom == b.Bottom;
 	}
 
 	/// <summary>Left to right, so a monitor index means the same screen from one run to the next.</summary>
@@ -783,14 +780,14 @@ public sealed class StripWindow
 			if (GetMonitorInfo(m, ref info))
 				all.Add((m, info));
 
-			return (true);
+			return true;
 		}, IntPtr.Zero);
 
 		// Example: screens at left -1920 and 0 become indices 0 and 1; screens sharing a left edge
 		// are ordered top to bottom.
 		all.Sort((a, b) => (a.info.rcMonitor.Left != b.info.rcMonitor.Left ? a.info.rcMonitor.Left.CompareTo(b.info.rcMonitor.Left) : a.info.rcMonitor.Top.CompareTo(b.info.rcMonitor.Top)));
 
-		return (all);
+		return all;
 	}
 
 	public static int MonitorCount
@@ -798,7 +795,7 @@ public sealed class StripWindow
 		get
 		{
 			// Enumerates the monitors afresh on every read.
-			return (Monitors().Count);
+			return Monitors().Count;
 		}
 	}
 
