@@ -254,7 +254,7 @@ public sealed class StripWindow
 
 		// Lifted, it is at least tall enough to show the rim in full.
 		if (lifted)
-			height = Math.Max(height, Mathf.CeilToInt(168f * dpi / (float)USER_DEFAULT_SCREEN_DPI));
+			height = Math.Max(height, Mathf.CeilToInt(168f * dpi / USER_DEFAULT_SCREEN_DPI));
 
 		// Lifting always keeps the strip out of the wallpaper, whatever the setting; at 144 DPI
 		// the lifted minimum is ceil(168 * 1.5) = 252.
@@ -785,7 +785,7 @@ public sealed class StripWindow
 
 		// Example: screens at left -1920 and 0 become indices 0 and 1; screens sharing a left edge
 		// are ordered top to bottom.
-		all.Sort((a, b) => (a.info.rcMonitor.Left != b.info.rcMonitor.Left ? a.info.rcMonitor.Left.CompareTo(b.info.rcMonitor.Left) : a.info.rcMonitor.Top.CompareTo(b.info.rcMonitor.Top)));
+		all.Sort((a, b) => a.info.rcMonitor.Left != b.info.rcMonitor.Left ? a.info.rcMonitor.Left.CompareTo(b.info.rcMonitor.Left) : a.info.rcMonitor.Top.CompareTo(b.info.rcMonitor.Top));
 
 		return all;
 	}
