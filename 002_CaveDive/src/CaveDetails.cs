@@ -73,10 +73,10 @@ internal static class CaveDetails
             case DiveCave.DetailKind.Crust:
             case DiveCave.DetailKind.Turf:
             {
-                // god is true only for Turf; it picks the first palette and adds hanging strands,
+                // turf is true only for Turf; it picks the first palette and adds hanging strands,
                 // while Crust gets dots instead.
-                bool god = d.Kind == DiveCave.DetailKind.Turf;
-                string[] cols = god
+                bool turf = d.Kind == DiveCave.DetailKind.Turf;
+                string[] cols = turf
                     ? new[] { "#3E6A36", "#4E7A3E", "#2F5A34", "#5E7032", "#4A5A2A" }
                     : new[] { "#3E5E32", "#4A6A36", "#5A6A30", "#5C4630", "#4A3826", "#6A5232", "#7A6A38" };
                 // 3 to 6 patches.
@@ -95,7 +95,7 @@ internal static class CaveDetails
                     var br = new LinearGradientBrush(Lighter(baseCol, 1.18, 216), Lighter(baseCol, 0.78, 200), 90);
                     br.Freeze();
                     c.Children.Add(new Path { Data = Blob(cx, y, w, top, rng), Fill = br });
-                    if (god)
+                    if (turf)
                         for (int k = 0; k < 3; k++)
                         {
                             double ox = cx + (rng.NextDouble() - 0.5) * w * 1.4;
@@ -133,10 +133,10 @@ internal static class CaveDetails
                     c.Children.Add(Art.Shape($"M {cx - w:0.#},-3 C {cx - w:0.#},{h * 0.6:0.#} {cx - w * 0.6:0.#},{h:0.#} {cx:0.#},{h:0.#} C {cx + w * 0.6:0.#},{h:0.#} {cx + w:0.#},{h * 0.6:0.#} {cx + w:0.#},-3 Z", Art.B("#FF4A3C2C"), null, 0));
                     c.Children.Add(Art.Shape($"M {cx - w * 0.5:0.#},0 Q {cx - w * 0.45:0.#},{h * 0.6:0.#} {cx:0.#},{h * 0.9:0.#}", null, Art.B("#506E5A40"), 1));
                     string lc = rng.Next(3) switch { 0 => "#4A6A36", 1 => "#5C4630", _ => "#5E7032" };
-                    var lcol = (Color)ColorConverter.ConvertFromString(lc)!;
+                    var patchColour = (Color)ColorConverter.ConvertFromString(lc)!;
                     // Each drape gets a patch centered at 55% of its height, half as wide as the
                     // drape.
-                    c.Children.Add(new Path { Data = Blob(cx + (rng.NextDouble() - 0.5) * w, h * 0.55, w * 0.55, h * 0.25, rng), Fill = new SolidColorBrush(Lighter(lcol, 1, 176)) });
+                    c.Children.Add(new Path { Data = Blob(cx + (rng.NextDouble() - 0.5) * w, h * 0.55, w * 0.55, h * 0.25, rng), Fill = new SolidColorBrush(Lighter(patchColour, 1, 176)) });
                 }
                 break;
             }
@@ -153,10 +153,10 @@ internal static class CaveDetails
                 if (rng.Next(3) > 0)
                 {
                     string lc = rng.Next(4) switch { 0 => "#3E6A36", 1 => "#5E7032", 2 => "#5C4630", _ => "#4A3826" };
-                    var lcol = (Color)ColorConverter.ConvertFromString(lc)!;
+                    var patchColour = (Color)ColorConverter.ConvertFromString(lc)!;
                     // The patch sits at 1.25·h, low on the boulder, and is offset sideways by up
                     // to ±0.3·r.
-                    c.Children.Add(new Path { Data = Blob((rng.NextDouble() - 0.5) * r * 0.6, h * 1.25, r * 0.55, h * 0.35, rng), Fill = new SolidColorBrush(Lighter(lcol, 1, 200)) });
+                    c.Children.Add(new Path { Data = Blob((rng.NextDouble() - 0.5) * r * 0.6, h * 1.25, r * 0.55, h * 0.35, rng), Fill = new SolidColorBrush(Lighter(patchColour, 1, 200)) });
                 }
                 break;
             }
@@ -231,7 +231,7 @@ internal static class CaveDetails
                 {
                     double x = (rng.NextDouble() - 0.5) * 26 * s, w = (5 + rng.NextDouble() * 6) * s, h = (2.5 + rng.NextDouble() * 3) * s;
                     string cs = rng.Next(3) switch { 0 => "#B04E7A44", 1 => "#A0638F4E", _ => "#9040663A" };
-                    c.Children.Add(new Path { Data = new EllipseGeometry(new Point(x, h * 0.35), w / 2, h / 2), Fill = (Brush)Art.B(cs) });
+                    c.Children.Add(new Path { Data = new EllipseGeometry(new Point(x, h * 0.35), w / 2, h / 2), Fill = Art.B(cs) });
                 }
                 // Always five strands, so the strand count does not vary with the seed.
                 for (int i = 0; i < 5; i++)
@@ -283,7 +283,7 @@ internal static class CaveDetails
                 for (int i = 0; i < 3; i++)
                 {
                     double x = (rng.NextDouble() - 0.5) * 18 * s;
-                    c.Children.Add(new Path { Data = new EllipseGeometry(new Point(x, 1), (5 + rng.NextDouble() * 5) * s, (2 + rng.NextDouble() * 2) * s), Fill = (Brush)Art.B(cs) });
+                    c.Children.Add(new Path { Data = new EllipseGeometry(new Point(x, 1), (5 + rng.NextDouble() * 5) * s, (2 + rng.NextDouble() * 2) * s), Fill = Art.B(cs) });
                 }
                 // 4 to 8 filaments rise from y = 1, each 6 to 20 times s tall and leaning up to
                 // ±4.
@@ -313,7 +313,7 @@ internal static class CaveDetails
             default:
             {
                 var pale = Art.B("#E0E6D6CC");
-                var lipE = Art.B("#B0D8C4B8");
+                var lip = Art.B("#B0D8C4B8");
                 double k = 0.8 * s;
                 // The transforms apply in order: a random horizontal mirror about x = 0 (scale -1
                 // or 1), a uniform scale of 0.8·s, then a shift down by 3.5·s.
@@ -323,12 +323,12 @@ internal static class CaveDetails
                     new TranslateTransform(0, 3.5 * s),
                 } } };
                 // The coordinates are fixed and unscaled; the group transform alone sets the size.
-                grp.Children.Add(Art.Shape("M -10,0 Q -13,1 -14,3 Q -11,3.5 -9,2", lipE));
+                grp.Children.Add(Art.Shape("M -10,0 Q -13,1 -14,3 Q -11,3.5 -9,2", lip));
                 grp.Children.Add(Art.Shape("M -9,-0.5 Q -4,-3 0,-2 L 0,2 Q -5,2.5 -9,2 Z", pale));
                 grp.Children.Add(Art.Shape("M 0,-2.5 Q 6,-3.5 8,0 Q 6,2.5 0,2 Z", pale));
-                grp.Children.Add(Art.Shape("M 8,-0.5 Q 16,-6 24,-4 M 8,0 Q 15,-2 22,1", null, lipE, 0.5));
-                grp.Children.Add(Art.Shape("M 5,1 Q 9,4 13,3 M 13,3 Q 15,1.5 14,4.5", null, lipE, 1.1));
-                grp.Children.Add(Art.Shape("M -3,2 L -4,4 M -1,2 L -1.5,4.2 M 1,2 L 1.5,4.2 M 3,2 L 4,4", null, lipE, 0.6));
+                grp.Children.Add(Art.Shape("M 8,-0.5 Q 16,-6 24,-4 M 8,0 Q 15,-2 22,1", null, lip, 0.5));
+                grp.Children.Add(Art.Shape("M 5,1 Q 9,4 13,3 M 13,3 Q 15,1.5 14,4.5", null, lip, 1.1));
+                grp.Children.Add(Art.Shape("M -3,2 L -4,4 M -1,2 L -1.5,4.2 M 1,2 L 1.5,4.2 M 3,2 L 4,4", null, lip, 0.6));
                 c.Children.Add(grp);
                 break;
             }

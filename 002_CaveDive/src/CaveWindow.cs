@@ -430,7 +430,7 @@ internal sealed class CaveWindow : Window
         base.OnSourceInitialized(e);
         hwnd = new WindowInteropHelper(this).Handle;
         // One extended-style bit is added to whatever style the window already has.
-        Native.SetExStyle(hwnd, Native.GetExStyle(hwnd) | 0x80);
+        Native.SetExStyle(hwnd, Native.GetExStyle(hwnd) | Native.WS_EX_TOOLWINDOW);
         Fit();
     }
 
@@ -442,7 +442,7 @@ internal sealed class CaveWindow : Window
     {
         if (hwnd == nint.Zero) return;
         Native.SetWindowPos(hwnd, Native.HWND_TOPMOST,
-            work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top, 0x10u);
+            work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top, Native.SWP_NOACTIVATE);
         // The DPI scale this window is rendered at, checked below for a value that is zero or
         // less.
         double own = Native.GetDpiForWindow(hwnd) / 96.0;
@@ -782,12 +782,12 @@ internal sealed class CaveWindow : Window
             // the wobble's phase.
             speckAt[i] += (speckDrift[i] + new Vector(Math.Sin(now * 0.7 + i), Math.Cos(now * 0.5 + i * 1.7)) * 3) * dt;
             // Lit by how nearly ahead of the diver it lies and how near he is: the lamp's own beam lit to look like points rather than one cone.
-            double ahead_ = d.X * ahead.X + d.Y * ahead.Y, off = Math.Abs(d.X * ahead.Y - d.Y * ahead.X);
-            // Lit only from 20 to 170 units ahead, in a band 8 + 0.33 * ahead_ wide that fades
-            // with distance. With ahead_ = 100 and off = 10: (1 - 10/41) * (1 - 100/190) ≈ 0.36,
+            double along = d.X * ahead.X + d.Y * ahead.Y, off = Math.Abs(d.X * ahead.Y - d.Y * ahead.X);
+            // Lit only from 20 to 170 units ahead, in a band 8 + 0.33 * along wide that fades
+            // with distance. With along = 100 and off = 10: (1 - 10/41) * (1 - 100/190) ≈ 0.36,
             // giving an opacity of about 0.52.
-            double facing = ahead_ > 20 && ahead_ < 170
-                ? Math.Clamp(1 - off / (8 + ahead_ * 0.33), 0, 1) * (1 - ahead_ / 190) : 0;
+            double facing = along > 20 && along < 170
+                ? Math.Clamp(1 - off / (8 + along * 0.33), 0, 1) * (1 - along / 190) : 0;
             specks[i].Opacity = 0.25 + 0.75 * facing;
             Canvas.SetLeft(specks[i], speckAt[i].X);
             Canvas.SetTop(specks[i], speckAt[i].Y);

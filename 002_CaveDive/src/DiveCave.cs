@@ -100,13 +100,12 @@ sealed class DiveCave
 
 	public static DiveCave Generate(IReadOnlyList<Rect> areas, Rect panel, Point entry, int seed, bool wreck = false)
 	{
-		var areas_ = areas;
 		var rng = new Random(seed);
 		// Corridor and node tests reject anything within 50px sideways or 30px vertically of the
 		// panel.
 		var keepOut = panel; keepOut.Inflate(50, 30);
 
-		bool InAnyArea(Point p) => areas_.Any(a => a.Contains(p));
+		bool InAnyArea(Point p) => areas.Any(a => a.Contains(p));
 		// a point is open if a small disc around it is wholly visible
 		bool Open(Point p, double r)
 		{
@@ -132,7 +131,7 @@ sealed class DiveCave
 		}
 		// nodes sit on a grid that stops 70px short of every screen edge
 		var nodes = new List<Point> { new(entry.X, entry.Y + 160) };
-		foreach (var a in areas_)
+		foreach (var a in areas)
 			for (double y = a.Top + 70; y <= a.Bottom - 70; y += 230)
 				for (double x = a.Left + 70; x <= a.Right - 70; x += 230)
 				{
@@ -253,24 +252,24 @@ sealed class DiveCave
 		// Route distances 0, 240, 520, 800 and 1000 with far = 1000 put the tank at 520, the
 		// closest to 500.
 		int tank = route.MinBy(i => Math.Abs(dist[i] - far * 0.5));
-		var taken_nodes = new List<Point> { nodes[0], nodes[lamp], nodes[bell] };
+		var takenNodes = new List<Point> { nodes[0], nodes[lamp], nodes[bell] };
 
 		// up to three spare cylinders in dead ends other than the lamp's and
 		// the bell's, each as far as possible from everything placed so far
 		var cylinders = new List<Point>();
-		var cylinder_nodes = deadEnds.Where(i => i != lamp && i != bell).ToList();
-		if (cylinder_nodes.Count < 3)
-			cylinder_nodes = ends.Where(i => i != lamp && i != bell && i != 0).ToList();
+		var cylinderNodes = deadEnds.Where(i => i != lamp && i != bell).ToList();
+		if (cylinderNodes.Count < 3)
+			cylinderNodes = ends.Where(i => i != lamp && i != bell && i != 0).ToList();
 
 		for (int n = 0; n < 3; n++)
 		{
-			if (cylinder_nodes.Count == 0) break;
+			if (cylinderNodes.Count == 0) break;
 			// Greedy farthest-point choice: each pick maximises its distance to the nearest of the
 			// entry, lamp, bell and earlier picks.
-			int pick = cylinder_nodes.MaxBy(i => taken_nodes.Min(p => (nodes[i] - p).Length));
-			cylinder_nodes.Remove(pick);
+			int pick = cylinderNodes.MaxBy(i => takenNodes.Min(p => (nodes[i] - p).Length));
+			cylinderNodes.Remove(pick);
 			cylinders.Add(nodes[pick]);
-			taken_nodes.Add(nodes[pick]);
+			takenNodes.Add(nodes[pick]);
 		}
 		while (cylinders.Count < 3) cylinders.Add(nodes[lamp]);
 

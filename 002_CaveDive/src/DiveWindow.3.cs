@@ -140,9 +140,9 @@ internal sealed partial class DiveWindow : Window
     /// </summary>
     private nint WndProc(nint h, int msg, nint wParam, nint lParam, ref bool handled)
     {
-        // WM_SETTINGCHANGE (0x1A) with SPI_SETWORKAREA (0x2F): the work area moved.
+        // WM_SETTINGCHANGE with SPI_SETWORKAREA: the work area moved.
         if (msg is Native.WM_DISPLAYCHANGE or Native.WM_DPICHANGED
-            || (msg == 0x001A && wParam == 0x2F))
+            || (msg == Native.WM_SETTINGCHANGE && wParam == Native.SPI_SETWORKAREA))
             ScheduleRebuild();
         return nint.Zero;
     }
@@ -477,7 +477,7 @@ internal sealed partial class DiveWindow : Window
         // at the top of the work area.
         int left = settings.Dock == "Left" ? work.Left : work.Right - width;
         Native.SetWindowPos(hwnd, settings.KeepOnTop ? Native.HWND_TOPMOST : Native.HWND_NOTOPMOST,
-            left, work.Top, width, height, 0x0010u);   // SWP_NOACTIVATE
+            left, work.Top, width, height, Native.SWP_NOACTIVATE);
         PlaceAdSide();
     }
 

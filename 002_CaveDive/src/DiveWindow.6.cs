@@ -168,12 +168,12 @@ internal sealed partial class DiveWindow : Window
             case Free.Countdown:
                 // Shows 5, 4, 3, 2, 1 across the first five seconds; Math.Max keeps it at 1 on a
                 // frame where e has just reached 5.
-                int beg = 5 - (int)e;
+                int secondsLeft = 5 - (int)e;
                 // Within each second the ring shrinks from 66 to 42, eased so it starts and ends
                 // slowly.
                 double pulse = e % 1, size = 66 - 24 * Ease(pulse);
                 ring.Width = ring.Height = size;
-                freeBig.Text = Math.Max(1, beg).ToString();
+                freeBig.Text = Math.Max(1, secondsLeft).ToString();
                 freeSmall.Text = $"Take a full, comfortable breath and hold it. Your diver goes down for {Clock(settings.FreediveSeconds)}.";
                 freediver.Show(new Point(floatAt.X + Math.Sin(t * 0.5) * 2, floatAt.Y + Math.Sin(t * 1.3) * 1.5));
                 if (e >= 5) StartHold();

@@ -63,7 +63,7 @@ internal sealed partial class DiveWindow
 
         // The tuple array fixes both the row order and the caption text, so adding a readout here
         // also adds its grid row.
-        var labels = new[] { ("AIR", (TextBlock)airText), ("TIME", timeText), ("DEPTH", depthText) };
+        var labels = new[] { ("AIR", airText), ("TIME", timeText), ("DEPTH", depthText) };
         for (int i = 0; i < labels.Length; i++)
         {
             // A row is added per entry, so row i exists before the caption and the value are

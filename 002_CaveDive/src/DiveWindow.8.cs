@@ -135,7 +135,7 @@ internal sealed partial class DiveWindow : Window
             breathingOut = true;                                      // a breath is always in before it's out
             return;
         }
-        var swimming = Native.Down(0x10) && vel.Length > 60;          // Shift held
+        var swimming = Native.Down(Native.VK_SHIFT) && vel.Length > 60;
         // At rest the gap after an exhale is DrainSwim plus up to 0.4 at random. Swimming hard
         // (Shift and a speed over 60) makes it a fixed 0.25.
         nextBreath = t + Sound.Play($"exhale-{breathVariant % 2 + 1}", .6)

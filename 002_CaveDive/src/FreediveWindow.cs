@@ -50,7 +50,7 @@ internal sealed class FreediveWindow : Window
         base.OnSourceInitialized(e);
         hwnd = new WindowInteropHelper(this).Handle;
         // Clicks go through to whatever lies under the column.
-        Native.SetExStyle(hwnd, Native.GetExStyle(hwnd) | 0x80 | 0x20);
+        Native.SetExStyle(hwnd, Native.GetExStyle(hwnd) | Native.WS_EX_TOOLWINDOW | Native.WS_EX_TRANSPARENT);
         Native.SetWindowPos(hwnd, Native.HWND_TOPMOST, bounds.Left, bounds.Top,
             bounds.Right - bounds.Left, bounds.Bottom - bounds.Top, Native.SWP_NOACTIVATE);
     }

@@ -32,6 +32,7 @@ internal static class Native
     public static readonly IntPtr HWND_TOPMOST = new(-1), HWND_NOTOPMOST = new(-2);
     public const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10;
     public const int WM_SETTINGCHANGE = 0x1A, WM_DISPLAYCHANGE = 0x7E, WM_DPICHANGED = 0x2E0;
+    private const uint WM_CLOSE = 0x10;
     public const int SPI_SETWORKAREA = 0x2F;
 
     private const uint ABM_GETSTATE = 0x4;
@@ -114,7 +115,7 @@ internal static class Native
             var name = new StringBuilder(64);
             GetClassName(h, name, 64);
             if (name.ToString() == "UnityWndClass")
-                PostMessage(h, Native.SWP_NOACTIVATE, IntPtr.Zero, IntPtr.Zero);
+                PostMessage(h, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
             return true;
         }, IntPtr.Zero);
     }
@@ -135,7 +136,7 @@ internal static class Native
     /// This stays an int but is compared against the long from GetExStyle; 0x00080000 has no sign
     /// bit, so widening doesn't change it.
     /// </summary>
-    private const int WS_EX_LAYERED = unchecked((int)0x00080000);
+    private const int WS_EX_LAYERED = 0x00080000;
     private const int LWA_ALPHA = 0x02;
 
     [DllImport("user32.dll")] private static extern bool GetLayeredWindowAttributes(nint h, out uint key, out byte alpha, out uint flags);

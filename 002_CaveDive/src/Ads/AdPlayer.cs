@@ -159,8 +159,8 @@ internal sealed class AdPlayer : Window
 
         // Both rectangles become layout units relative to the window's top-left, which is the
         // canvas origin.
-        Point at2 = new((panelPx.X - all.X) / scale, (panelPx.Y - all.Y) / scale);
-        Point from2 = new((from.X - all.X) / scale, (from.Y - all.Y) / scale);
+        Point panelAt = new((panelPx.X - all.X) / scale, (panelPx.Y - all.Y) / scale);
+        Point viewerAt = new((from.X - all.X) / scale, (from.Y - all.Y) / scale);
         // The zoom that makes the clip as wide as the viewer. For example, a 600 px viewer at
         // scale 1.5 is 400 units, so against w = 800 the start zoom is 0.5.
         startZoom = from.Width / scale / w;
@@ -168,10 +168,10 @@ internal sealed class AdPlayer : Window
         // panel's corner. Subtracting that, and the panel's own place, puts the clip's corner
         // exactly on the viewer's corner. Changing Pad or Header without this offset would make
         // the grow start off the viewer.
-        startShift = from2 - at2 - startZoom * new Vector(Pad, Header + Pad);
+        startShift = viewerAt - panelAt - startZoom * new Vector(Pad, Header + Pad);
 
-        Canvas.SetLeft(panel, at2.X);
-        Canvas.SetTop(panel, at2.Y);
+        Canvas.SetLeft(panel, panelAt.X);
+        Canvas.SetTop(panel, panelAt.Y);
 
         Canvas canvas = new();
         canvas.Children.Add(panel);

@@ -102,9 +102,9 @@ internal static class Tinks
         // writer before ToArray.
         using (var data = new BinaryWriter(wav, Encoding.ASCII, true))
         {
-            int data_ = count * 4;
+            int dataSize = count * 4;
             data.Write("RIFF"u8);
-            data.Write(36 + data_);
+            data.Write(36 + dataSize);
             data.Write("WAVE"u8);
 
             data.Write("fmt "u8);
@@ -119,7 +119,7 @@ internal static class Tinks
             data.Write((short)16);
 
             data.Write("data"u8);
-            data.Write(data_);
+            data.Write(dataSize);
             for (int i = 0; i < count; i++)
             {
                 data.Write((short)Math.Clamp(left[i] * 32767, short.MinValue, short.MaxValue));

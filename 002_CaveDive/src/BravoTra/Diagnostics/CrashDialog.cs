@@ -146,7 +146,7 @@ public static class CrashDialog
         window.Content = panel;
         // Focus waits for Loaded, since nothing can take focus before the window is shown; the
         // note gets it when asking, otherwise OK.
-        window.Loaded += (_, _) => (asking ? (UIElement)note : buttons.Children[0]).Focus();
+        window.Loaded += (_, _) => (asking ? note : buttons.Children[0]).Focus();
         window.ShowDialog();
         return answer;
 
