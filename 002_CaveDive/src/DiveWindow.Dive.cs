@@ -119,14 +119,14 @@ sealed partial class DiveWindow
     {
         // The session is taken as locked on a console or remote disconnect or a session lock, and
         // as unlocked on a connect or unlock. Every other reason is ignored.
-        var now = e.Reason is Microsoft.Win32.SessionSwitchReason.ConsoleDisconnect or Microsoft.Win32.SessionSwitchReason.RemoteDisconnect or Microsoft.Win32.SessionSwitchReason.SessionLock;
-        bool locked = e.Reason is Microsoft.Win32.SessionSwitchReason.ConsoleConnect or Microsoft.Win32.SessionSwitchReason.RemoteConnect or Microsoft.Win32.SessionSwitchReason.SessionUnlock;
-        if (!now && !locked) return;
+        var locking = e.Reason is Microsoft.Win32.SessionSwitchReason.ConsoleDisconnect or Microsoft.Win32.SessionSwitchReason.RemoteDisconnect or Microsoft.Win32.SessionSwitchReason.SessionLock;
+        bool unlocking = e.Reason is Microsoft.Win32.SessionSwitchReason.ConsoleConnect or Microsoft.Win32.SessionSwitchReason.RemoteConnect or Microsoft.Win32.SessionSwitchReason.SessionUnlock;
+        if (!locking && !unlocking) return;
         // The event can arrive off the UI thread, so the flag is set through the dispatcher.
         Dispatcher.BeginInvoke(() =>
         {
-            this.locked = now;
-            AppLog.Info(this.locked ? "Windows locked: pausing" : "Windows unlocked: carrying on");
+            locked = locking;
+            AppLog.Info(locked ? "Windows locked: pausing" : "Windows unlocked: carrying on");
         });
     }
     /// <summary>
