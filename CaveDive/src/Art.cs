@@ -26,10 +26,10 @@ internal static class Art
     /// Scales a font size by TextScale and rounds to the nearest half point, e.g. 11 gives 13.2,
     /// doubled 26.4, rounded 26, halved 13.
     /// </summary>
-    public static double T(double size) => System.Math.Round(size * TextScale * 2) / 2;
+    public static double T(double size) => Math.Round(size * TextScale * 2) / 2;
 
     public static readonly FontFamily Font = new(
-        new System.Uri("pack://application:,,,/"), "./Fonts/#Nunito");
+        new Uri("pack://application:,,,/"), "./Fonts/#Nunito");
 
     /// <summary>
     /// Each call makes a new brush; freezing it makes it read-only, so setting its properties later
@@ -60,7 +60,7 @@ internal static class Art
         Width = size, Height = size,
         IsHitTestVisible = false,
         Fill = earned ? B(StarGold) : null,
-        Stroke = earned ? B("#FFB07A12") : B(empty)!,
+        Stroke = earned ? B("#FFB07A12") : B(empty),
         StrokeThickness = earned ? 0.8 : TextScale,
         StrokeLineJoin = PenLineJoin.Round
     };
@@ -134,13 +134,13 @@ internal static class Art
     /// <summary>
     /// Negative sizes are clamped to zero, so a computed width that goes negative draws nothing.
     /// </summary>
-    public static System.Windows.Shapes.Rectangle Rect(double x, double y, double w, double h,
+    public static Rectangle Rect(double x, double y, double w, double h,
                                                        Brush fill)
     {
-        var rect = new System.Windows.Shapes.Rectangle
+        var rect = new Rectangle
         {
-            Width = System.Math.Max(0, w),
-            Height = System.Math.Max(0, h),
+            Width = Math.Max(0, w),
+            Height = Math.Max(0, h),
             Fill = fill,
             IsHitTestVisible = false
         };
@@ -192,7 +192,7 @@ internal static class Art
     {
         var tank = new Canvas { IsHitTestVisible = false };
         // The negative margin centres the 12 by 30 body on the Canvas origin.
-        tank.Children.Add(new System.Windows.Shapes.Rectangle
+        tank.Children.Add(new Rectangle
         {
             Width = 12, Height = 30,
             RadiusX = 6, RadiusY = 6,
@@ -222,10 +222,10 @@ internal static class Art
             Width = 20, Height = 20,
             Stroke = B("#FFB79CFF"),
             StrokeThickness = 1.5,
-            StrokeDashArray = new System.Windows.Media.DoubleCollection { 2, 2 },
+            StrokeDashArray = new DoubleCollection { 2, 2 },
             Margin = new System.Windows.Thickness(-10)
         });
-        shape.Children.Add(new System.Windows.Controls.TextBlock
+        shape.Children.Add(new TextBlock
         {
             Text = "?",
             FontSize = 12,

@@ -93,7 +93,7 @@ internal sealed class CaveWindow : Window
     private readonly Ellipse grab = new()
     {
         Fill = Art.B("#01FFFFFF"),
-        Cursor = System.Windows.Input.Cursors.Cross
+        Cursor = Cursors.Cross
     };
 
     /// <summary>The diver's tank, over his head, together with the rings and the message

@@ -83,7 +83,7 @@ sealed partial class DiveWindow : Window {
             TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) });
         panel.Children.Add(artHeader);
         var remove = new TextBlock { Text = "Remove ads", FontSize = Art.T(9), FontWeight = FontWeights.SemiBold, Foreground = Art.B("#FF1E6B78"),
-            TextDecorations = System.Windows.TextDecorations.Underline, Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Take the ads away for good" };
+            TextDecorations = TextDecorations.Underline, Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Take the ads away for good" };
         // Handled, so the release stops here instead of bubbling on to the ad panel's own
         // handlers.
         remove.MouseLeftButtonUp += (_, e) => { e.Handled = true; OpenRemoveAds(); };

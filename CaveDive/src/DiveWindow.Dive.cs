@@ -555,7 +555,7 @@ sealed partial class DiveWindow
     static Border Pill(string text, Action click)
     {
         var b = new Border { Background = Art.B("#D01E5A66"), CornerRadius = new CornerRadius(NewsSeconds), Padding = new Thickness(DiverRadius, 3, DiverRadius, 4), Cursor = Cursors.Hand };
-        b.Child = new TextBlock { Text = text, FontSize = Art.T(DiverRadius), Foreground = System.Windows.Media.Brushes.White };
+        b.Child = new TextBlock { Text = text, FontSize = Art.T(DiverRadius), Foreground = Brushes.White };
         // Marking the event handled keeps the click from reaching whatever lies underneath.
         b.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
         return b;
@@ -606,7 +606,7 @@ sealed partial class DiveWindow
         freeRope.Children.Add(Art.Shape($"M {x},{top} L {x},{h}", null, Art.B("#FFE9DDB8"), DrainKick));
         freeRope.Children.Add(new System.Windows.Shapes.Path
         {
-            Data = new System.Windows.Media.EllipseGeometry(new Point(x, top - 1), 6.5, 5),
+            Data = new EllipseGeometry(new Point(x, top - 1), 6.5, 5),
             Fill = Art.B("#FFF27A3A"), Stroke = Art.B("#FF8A3A18"), StrokeThickness = 1
         });
         freeRope.Children.Add(Art.Shape($"M {x - 6},{top - 1} L {x + 6},{top - 1}", null, Art.B("#FFFFF1DD"), 1.6));

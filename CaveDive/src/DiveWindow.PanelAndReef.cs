@@ -273,7 +273,7 @@ internal sealed partial class DiveWindow : Window
                 // set back to 1, ready for the next show.
                 BeginAnimation(OpacityProperty, null);
                 Opacity = 1;
-                System.Windows.Media.CompositionTarget.Rendering -= OnFrame;
+                CompositionTarget.Rendering -= OnFrame;
                 WatchReefLeaving();
             };
             panelFadingOut = true;
@@ -313,7 +313,7 @@ internal sealed partial class DiveWindow : Window
         BeginAnimation(OpacityProperty, null);
         Opacity = 0;
         Show();
-        System.Windows.Media.CompositionTarget.Rendering += OnFrame;
+        CompositionTarget.Rendering += OnFrame;
         BeginAnimation(OpacityProperty,
             new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(300)));
     }

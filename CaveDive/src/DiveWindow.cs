@@ -371,7 +371,7 @@ internal sealed partial class DiveWindow : Window
         {
             Background = Art.B("#FFFDFDFD"), BorderBrush = Art.B("#FFC9D0D7"),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(AdRadius),
-            Width = AdWidth, Cursor = System.Windows.Input.Cursors.Hand, Visibility = Visibility.Collapsed,
+            Width = AdWidth, Cursor = Cursors.Hand, Visibility = Visibility.Collapsed,
             Child = adFace,
             Effect = new System.Windows.Media.Effects.DropShadowEffect
                 { BlurRadius = 8, ShadowDepth = 1.5, Opacity = 0.30 }
@@ -491,7 +491,7 @@ internal sealed partial class DiveWindow : Window
             if (adWall == wall) adWall = null;
             content.Children.Remove(wall);
             middle.Visibility = Visibility.Visible;
-            middle.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250)));
+            middle.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250)));
             ResizeAd(AdWidth, () =>
             {
                 // The glow plays only after a commercial played to its end, while the card is
@@ -525,11 +525,11 @@ internal sealed partial class DiveWindow : Window
         // With client-area animation off, the width jumps and the next step runs at once, before
         // this returns.
         if (!SystemParameters.ClientAreaAnimation) { Set(width); then(); return; }
-        var anim = new System.Windows.Media.Animation.DoubleAnimation
+        var anim = new DoubleAnimation
         {
             From = note.ActualWidth > 0 ? note.ActualWidth : note.Width, To = width,
             Duration = TimeSpan.FromMilliseconds(300),
-            EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut }
+            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
         };
         // The final width is set plainly before the next step, so the card stays at it once the
         // animation is gone.
@@ -555,17 +555,17 @@ internal sealed partial class DiveWindow : Window
     void ArriveAd(Border note)
     {
         // The fade always runs; a fresh transform drops any offset left by an earlier arrival.
-        note.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(300)));
-        var t = new System.Windows.Media.TranslateTransform();
+        note.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(300)));
+        var t = new TranslateTransform();
         note.RenderTransform = t;
         if (!SystemParameters.ClientAreaAnimation) return;
         // When docked left the card sits right of the window, so −40 starts it toward the window;
         // docked right, +40 does the same, and it slides outward.
         var from = settings.Dock == "Left" ? -40.0 : 40;
-        t.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, new System.Windows.Media.Animation.DoubleAnimation
+        t.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation
         {
             From = from, To = 0, Duration = TimeSpan.FromMilliseconds(450),
-            EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
+            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         });
     }
 

@@ -271,7 +271,7 @@ internal sealed class UpdateCheck
         // and keep DownloadUrl; a malformed address fails TryCreate the same way.
         if (root.ValueKind == JsonValueKind.Object &&
             root.TryGetProperty("page", out var pageValue) && pageValue.ValueKind == JsonValueKind.String &&
-            pageValue.GetString() is { } raw2 && Uri.TryCreate(raw2, UriKind.Absolute, out var uri) &&
+            pageValue.GetString() is { } pageText && Uri.TryCreate(pageText, UriKind.Absolute, out var uri) &&
             uri.Scheme == Uri.UriSchemeHttps &&
             (uri.Host.Equals(SiteHost, StringComparison.OrdinalIgnoreCase) ||
                 uri.Host.Equals("www." + SiteHost, StringComparison.OrdinalIgnoreCase)) &&

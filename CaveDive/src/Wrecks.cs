@@ -140,11 +140,11 @@ static class Wrecks
         double viewAt = 0.5 + (rng.NextDouble() - 0.5) * 0.3;
 
         // The deck and the raised cabin, with their portholes.
-        Seg(r, sideBot, rTop, sideBot, view == 2 ? System.Array.Empty<(double, double)>() : new[] { (0.5, 44.0) });
+        Seg(r, sideBot, rTop, sideBot, view == 2 ? Array.Empty<(double, double)>() : new[] { (0.5, 44.0) });
         // The cabin's right wall, from deck height down to d, has no opening.
         Seg(rTop, sideBot, rTop, d);
-        Seg(rTop, d, lTop, d, view == 1 ? System.Array.Empty<(double, double)>() : new[] { (viewAt, 44.0) });
-        Seg(lTop, d, l, d, view == 0 ? System.Array.Empty<(double, double)>() : new[] { (0.5, 44.0) });
+        Seg(rTop, d, lTop, d, view == 1 ? Array.Empty<(double, double)>() : new[] { (viewAt, 44.0) });
+        Seg(lTop, d, l, d, view == 0 ? Array.Empty<(double, double)>() : new[] { (0.5, 44.0) });
 
         // The bulkheads down to the bottom, each with a doorway somewhere along it.
         Seg(lTop, d, lTop, stair, (0.35 + rng.NextDouble() * 0.4, 42));

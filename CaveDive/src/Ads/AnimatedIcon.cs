@@ -116,7 +116,7 @@ internal static class AnimatedIcon
                     frames = [];
                     for (int i = 0; i < held.Count; i++)
                     {
-                        var frame = new CroppedBitmap(strip, new System.Windows.Int32Rect(i * width, 0, width, strip.PixelHeight));
+                        var frame = new CroppedBitmap(strip, new Int32Rect(i * width, 0, width, strip.PixelHeight));
                         frame.Freeze();
                         frames.Add((frame, held[i]));
                     }

@@ -50,7 +50,7 @@ public static class CrashDialog
     static CrashAnswer? ShowHere(CrashPrompt p)
     {
         // The fallback arm covers SendLogs and any other mode, giving the feedback-button wording.
-        var (head, have, sure) = p.Mode switch
+        var (head, message, detail) = p.Mode switch
         {
             CrashPromptMode.Crash => ($"{p.AppName} has to close", $"Sorry, {p.AppName} ran into a problem and has to close.",
                 "Sending us the details helps us fix it quickly. Nothing else on your PC is sent."),
@@ -79,8 +79,8 @@ public static class CrashDialog
         catch (Exception) { }
 
         var panel = new StackPanel { Margin = new Thickness(22, 18, 22, 18) };
-        panel.Children.Add(new TextBlock { Text = have, FontSize = Art.T(15), FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap });
-        panel.Children.Add(new TextBlock { Text = sure, Foreground = Soft, Margin = new Thickness(0, 6, 0, 12), TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = message, FontSize = Art.T(15), FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = detail, Foreground = Soft, Margin = new Thickness(0, 6, 0, 12), TextWrapping = TextWrapping.Wrap });
         // False only for CrashAlreadySent; then note and email are never shown and come back
         // empty.
         var asking = p.Mode != CrashPromptMode.CrashAlreadySent;
