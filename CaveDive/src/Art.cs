@@ -51,7 +51,7 @@ internal static class Art
 
     /// <summary>
     /// An earned star has a gold fill and a thin dark outline; an empty star has no fill and an
-    /// outline in the given colour at TextScale thickness.
+    /// outline in the given colour, 1.2 thick.
     /// </summary>
     public static Path Star(double size, bool earned, string empty = StarEmpty) => new()
     {
@@ -61,7 +61,7 @@ internal static class Art
         IsHitTestVisible = false,
         Fill = earned ? B(StarGold) : null,
         Stroke = earned ? B("#FFB07A12") : B(empty),
-        StrokeThickness = earned ? 0.8 : TextScale,
+        StrokeThickness = earned ? 0.8 : 1.2,
         StrokeLineJoin = PenLineJoin.Round
     };
 
@@ -72,7 +72,7 @@ internal static class Art
     {
         star.Fill = earned ? B(StarGold) : null;
         star.Stroke = earned ? B("#FFB07A12") : B(empty);
-        star.StrokeThickness = earned ? 0.8 : TextScale;
+        star.StrokeThickness = earned ? 0.8 : 1.2;
     }
 
     private static Geometry Freeze(Geometry g) { g.Freeze(); return g; }

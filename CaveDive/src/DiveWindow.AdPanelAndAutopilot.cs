@@ -57,13 +57,13 @@ sealed partial class DiveWindow : Window {
         if (AdVideoPath(ad) is not null) {
             // The toggle flips the saved mute setting through SetAdsMuted and carries an empty
             // tooltip.
-            adSpeaker = AdButton("\uE74F", "", () => {
+            adSpeaker = AdButton(MutedGlyph, "", () => {
                 SetAdsMuted(!settings.AdsMuted);
             });
             // Runs only once the new toggle is stored in adSpeaker, so whatever it shows lands on
             // this ad's button.
             ShowAdsMuted();
-            var play = AdButton("\uE768", "Watch " + ad.Name, () => PlayCommercial(true));
+            var play = AdButton(PlayGlyph, "Watch " + ad.Name, () => PlayCommercial(true));
             icon.Cursor = Cursors.Hand;
             icon.ToolTip = "Watch " + ad.Name;
             // The press is marked handled too, so neither half of the click reaches handlers
@@ -116,15 +116,15 @@ sealed partial class DiveWindow : Window {
 
     /// <summary>A small round button for the ad's corner.</summary>
     static Border AdButton(string glyph, string tip, Action click) {
-        var speaker = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Background = Art.B("#FFEEF1F4"), BorderBrush = Art.B("#FFC9D0D7"),
+        var button = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Background = Art.B("#FFEEF1F4"), BorderBrush = Art.B("#FFC9D0D7"),
             BorderThickness = new Thickness(1), Cursor = Cursors.Hand, ToolTip = tip, VerticalAlignment = VerticalAlignment.Center,
             Child = new TextBlock { Text = glyph, FontFamily = new Media.FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 10,
                 Foreground = Art.B("#FF1B232B"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
         // Handling the press as well as the release keeps the whole click inside this button; the
         // action fires on release.
-        speaker.MouseLeftButtonDown += (_, e) => e.Handled = true;
-        speaker.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
-        return speaker;
+        button.MouseLeftButtonDown += (_, e) => e.Handled = true;
+        button.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
+        return button;
     }
 
     /// <summary>Open the advert's own page.</summary>
@@ -383,16 +383,16 @@ sealed partial class DiveWindow : Window {
         // The diver counts as swimming only when no transit is under way.
         bool swimming = transit == Transit.None;
         int found = aboard.Count(a => a);
-        // Item4 is latched with an OR below, so "cave" is logged once per run.
-        if (swimming && !pilotSeen.Item4) PilotEvent("cave");
-        if (rescued && !pilotSeen.Item1) PilotEvent("found");
+        // Swam is latched with an OR below, so "cave" is logged once per run.
+        if (swimming && !pilotSeen.Swam) PilotEvent("cave");
+        if (rescued && !pilotSeen.Rescued) PilotEvent("found");
         // Logs one event per frame in which the count aboard rises, however many were added that
         // frame.
-        if (found > pilotSeen.Item2) PilotEvent("found");
-        if (dive == Challenge.Treasure && carrying && !pilotSeen.Item3) PilotEvent("found");
+        if (found > pilotSeen.Found) PilotEvent("found");
+        if (dive == Challenge.Treasure && carrying && !pilotSeen.Carrying) PilotEvent("found");
         // The snapshot is rescued, count aboard, carrying, and swimming-seen; rescued and carrying
         // are compared only with the last frame, so each fires again if it drops and returns.
-        pilotSeen = (rescued, found, carrying, swimming || pilotSeen.Item4);
+        pilotSeen = (rescued, found, carrying, swimming || pilotSeen.Swam);
     }
 
     /// <summary>Note a moment of the run; rewriting the whole file each time means a watcher can

@@ -36,9 +36,9 @@ internal sealed partial class DiveWindow : Window
         var hole = SceneRect();
         var panel = new Rect(hole.Left / mainScale, hole.Top / mainScale,
             (hole.Right - hole.Left) / mainScale, (hole.Bottom - hole.Top) / mainScale);
-        // The stage point sits at the horizontal centre of the panel, ResultsSeconds units above
-        // its bottom edge.
-        var stagePoint = new Point(panel.Left + panel.Width / 2, panel.Bottom - ResultsSeconds);
+        // The stage point sits at the horizontal centre of the panel, 25 units above its bottom
+        // edge.
+        var stagePoint = new Point(panel.Left + panel.Width / 2, panel.Bottom - 25);
         var caveBounds = caveMonitors.Select(m => new Rect(
             m.Item2.rcWork.Left / mainScale, m.Item2.rcWork.Top / mainScale,
             (m.Item2.rcWork.Right - m.Item2.rcWork.Left) / mainScale, (m.Item2.rcWork.Bottom - m.Item2.rcWork.Top) / mainScale)).ToList();
@@ -109,8 +109,8 @@ internal sealed partial class DiveWindow : Window
             scene.Children.Add(Art.Shape($"M {station + 8},{holeBottom - 26} L {station + 8},{holeBottom - 2}",
                 null, Art.B("#FF8A6A45"), 4));
             // A quadratic curve runs from the station down to the bottom centre of the scene, with
-            // its control point NewsSeconds left of centre and NewsSeconds below the hole bottom.
-            downLine.Data = Geometry.Parse($"M {station + 8},{holeBottom - 4} Q {holeMid - NewsSeconds},{holeBottom + NewsSeconds} {holeMid},{h}");
+            // its control point 10 left of centre and 10 below the hole bottom.
+            downLine.Data = Geometry.Parse($"M {station + 8},{holeBottom - 4} Q {holeMid - 10},{holeBottom + 10} {holeMid},{h}");
             scene.Children.Add(downLine);
         }
         // The add order sets the stacking: bobber, then rope, with the free diver drawn on top.
@@ -465,9 +465,9 @@ internal sealed partial class DiveWindow : Window
         // any length there is nowhere to place fish.
         var shoreLength = shores.Sum(s => (s.b - s.a).Length);
         if (shoreLength <= 0) return list;
-        // Between 8 and 30 fish, one per Kick of length; a length of 45 Kicks still gives 30.
+        // Between 8 and 30 fish, one per 200 of length; a length of 9000 still gives 30.
         // Attempts stop at 20 per wanted fish, so fewer may be returned.
-        var want = (int)Math.Clamp(shoreLength / Kick, 8, 30);
+        var want = (int)Math.Clamp(shoreLength / 200, 8, 30);
         for (int spawned = 0, attempts = 0; spawned < want && attempts < want * 20; attempts++)
         {
             // A random distance along all segments is walked down segment by segment. If it runs
@@ -501,13 +501,13 @@ internal sealed partial class DiveWindow : Window
             if (cave.Inside(spot) < room + 2) continue;
             var c = cave;
             // The wander target is tried up to 12 times in a box from 100 left of the spot to
-            // Kick−100 right, and ±60 vertically, needing clearance room+4; otherwise the fish
+            // 100 right, and ±60 vertically, needing clearance room+4; otherwise the fish
             // returns to its spot. The second function keeps the fish where Inside exceeds room.
             list.Add(new SwimmingFish(kind, spot, rng =>
             {
                 for (var tries = 0; tries < 12; tries++)
                 {
-                    var p = spot + new Vector(rng.NextDouble() * Kick - 100, rng.NextDouble() * 120 - 60);
+                    var p = spot + new Vector(rng.NextDouble() * 200 - 100, rng.NextDouble() * 120 - 60);
                     if (c.Inside(p) > room + 4) return p;
                 }
                 return spot;

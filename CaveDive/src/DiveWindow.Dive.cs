@@ -222,9 +222,9 @@ sealed partial class DiveWindow
         // frame.
         vel += (targetVel - vel) * Math.Min(1, dt * 2.8);
         Move(vel * dt);
-        // Heading changes only above DiverRadius in speed, so a diver drifting to a stop keeps
-        // facing the same way.
-        if (vel.Length > DiverRadius) heading = Math.Atan2(vel.Y, vel.X) * 180 / Math.PI;
+        // Heading changes only above a speed of 12, so a diver drifting to a stop keeps facing the
+        // same way.
+        if (vel.Length > 12) heading = Math.Atan2(vel.Y, vel.X) * 180 / Math.PI;
 
         // the air tank
         var drain = vel.Length < 20 ? DrainHold : kicking ? DrainKick : DrainSwim;
@@ -273,10 +273,10 @@ sealed partial class DiveWindow
         }
         if (dive == Challenge.Shipwreck && cave.Wreck is { } wreck)
         {
-            // Each find within ButtonWidth is bagged, possibly several in one frame, and the goal
+            // Each find within 34 is bagged, possibly several in one frame, and the goal
             // text then lists what is still aboard.
             for (var f = 0; f < aboard.Length; f++)
-                if (!aboard[f] && (wreck.Finds[f] - pos).Length <= ButtonWidth)
+                if (!aboard[f] && (wreck.Finds[f] - pos).Length <= 34)
                 {
                     aboard[f] = true;
                     carrying = true;   // the finds in the bag weigh the diver down
@@ -290,7 +290,7 @@ sealed partial class DiveWindow
         if (dive == Challenge.Survey)
         {
             for (var f = 0; f < mapped.Length; f++)
-                if (!mapped[f] && (cave.Unmapped[f] - pos).Length <= ButtonWidth)
+                if (!mapped[f] && (cave.Unmapped[f] - pos).Length <= 34)
                 {
                     mapped[f] = true;
                     foreach (var w in caveWindows) w.MapSpot(f);
@@ -347,7 +347,7 @@ sealed partial class DiveWindow
     {
         // Both directions last 1.2 seconds, with a running from 0 to 1.
         var a = Math.Clamp((t - transitStart) / 1.2, 0, 1);
-        var bottom = new Point(floatAt.X, sceneSize.Height - ResultsSeconds);
+        var bottom = new Point(floatAt.X, sceneSize.Height - 25);
         if (transit == Transit.Down)
         {
             // Going down eases in: at a = 0.5 the floater has covered a² = 25% of the drop. It
@@ -373,7 +373,7 @@ sealed partial class DiveWindow
             // Going up eases out: at a = 0.5 it has covered 75%. The tilt stays at -90 until a =
             // 0.6 and then straightens by a = 1.
             var e = 1 - (1 - a) * (1 - a);
-            floater.Show(bottom + (floatAt - bottom) * e, -90 * (1 - Math.Max(0, a - .6) / .4), 80 * (1 - a) + NewsSeconds, a < .8);
+            floater.Show(bottom + (floatAt - bottom) * e, -90 * (1 - Math.Max(0, a - .6) / .4), 80 * (1 - a) + 10, a < .8);
             if (a >= 1) EndDive(surfacedWithGoal ? DiveEnd.Done : DiveEnd.Surfaced);
         }
     }
@@ -554,8 +554,8 @@ sealed partial class DiveWindow
     /// <summary>A rounded, labelled button.</summary>
     static Border Pill(string text, Action click)
     {
-        var b = new Border { Background = Art.B("#D01E5A66"), CornerRadius = new CornerRadius(NewsSeconds), Padding = new Thickness(DiverRadius, 3, DiverRadius, 4), Cursor = Cursors.Hand };
-        b.Child = new TextBlock { Text = text, FontSize = Art.T(DiverRadius), Foreground = Brushes.White };
+        var b = new Border { Background = Art.B("#D01E5A66"), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 3, 12, 4), Cursor = Cursors.Hand };
+        b.Child = new TextBlock { Text = text, FontSize = Art.T(12), Foreground = Brushes.White };
         // Marking the event handled keeps the click from reaching whatever lies underneath.
         b.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
         return b;
@@ -566,7 +566,7 @@ sealed partial class DiveWindow
     {
         freeCard.Background = Art.B("#E00C2B52");
         freeCard.CornerRadius = new CornerRadius(11);
-        freeCard.Padding = new Thickness(DiverRadius, 9, DiverRadius, NewsSeconds);
+        freeCard.Padding = new Thickness(12, 9, 12, 10);
         Canvas.SetLeft(freeCard, 8);
         Canvas.SetTop(freeCard, ContentTop);
         root.Children.Add(freeCard);
@@ -603,7 +603,7 @@ sealed partial class DiveWindow
         // height to the given height, with a float and a band at its top.
         var x = w / 2 + 16;
         var top = floatAt.Y + 2;
-        freeRope.Children.Add(Art.Shape($"M {x},{top} L {x},{h}", null, Art.B("#FFE9DDB8"), DrainKick));
+        freeRope.Children.Add(Art.Shape($"M {x},{top} L {x},{h}", null, Art.B("#FFE9DDB8"), 1.8));
         freeRope.Children.Add(new System.Windows.Shapes.Path
         {
             Data = new EllipseGeometry(new Point(x, top - 1), 6.5, 5),

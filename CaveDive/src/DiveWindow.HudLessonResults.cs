@@ -97,7 +97,7 @@ internal sealed partial class DiveWindow
             Background = Art.B("#FF15191E"),
             BorderBrush = Art.B("#FF2A3038"),
             BorderThickness = new Thickness(2),
-            CornerRadius = new CornerRadius(AdRoom),
+            CornerRadius = new CornerRadius(18),
             Padding = new Thickness(5),
             VerticalAlignment = VerticalAlignment.Top,
             Child = panel,
@@ -438,7 +438,7 @@ internal sealed partial class DiveWindow
         // When the system's client-area animation setting is off, the opacity stays at 1 instead
         // of pulsing with sin(4t).
         double opacity = SystemParameters.ClientAreaAnimation
-            ? DrainHold + 0.45 * Math.Sin(t * 4)
+            ? 0.55 + 0.45 * Math.Sin(t * 4)
             : 1;
         // Only the air step applies the pulse to hudAirRing; the other indices only return it to
         // the caller.

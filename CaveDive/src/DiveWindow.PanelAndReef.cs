@@ -179,11 +179,11 @@ internal sealed partial class DiveWindow : Window
             if (saver != null || reef != null || locked || settings.ScreenSaverMinutes <= 0) return;
             if (Native.IdleSeconds() < settings.ScreenSaverMinutes * 60 || Native.ScreenKeptOn() || Native.FullScreenAppRunning()) return;
             if (ReefPath() is not { } path) return;
-            var u = new ProcessStartInfo(path) { UseShellExecute = false };
-            u.ArgumentList.Add("-popupwindow");
-            u.ArgumentList.Add("--saver");
+            var start = new ProcessStartInfo(path) { UseShellExecute = false };
+            start.ArgumentList.Add("-popupwindow");
+            start.ArgumentList.Add("--saver");
             AppLog.Info("Starting the screen saver");
-            saver = Process.Start(u);
+            saver = Process.Start(start);
         };
         idleWatch.Start();
     }
@@ -204,13 +204,13 @@ internal sealed partial class DiveWindow : Window
         settings.ReefOpen = true;
         settings.Save();
 
-        var u = new ProcessStartInfo(path) { UseShellExecute = false };
-        u.ArgumentList.Add("-popupwindow");
+        var start = new ProcessStartInfo(path) { UseShellExecute = false };
+        start.ArgumentList.Add("-popupwindow");
         // Of this panel's own arguments, only --greet and --turtle are passed on to the reef.
         foreach (string a in App.Args.Where(a => a is "--greet" or "--turtle"))
-            u.ArgumentList.Add(a);
+            start.ArgumentList.Add(a);
         AppLog.Info("Opening the reef");
-        reef = Process.Start(u);
+        reef = Process.Start(start);
         // If no process object came back, nothing else is set up for the reef.
         if (reef == null) return;
         // Without this, Exited would never fire and ReefClosed would never run.
@@ -222,9 +222,9 @@ internal sealed partial class DiveWindow : Window
         new Thread(() =>
         {
             var wait = Stopwatch.StartNew();
-            // Retries about every millisecond until the window is concealed or NewsSeconds have
+            // Retries about every millisecond until the window is concealed or 10 seconds have
             // passed.
-            while (wait.Elapsed.TotalSeconds < NewsSeconds && !Native.ConcealUnityWindow(reefId))
+            while (wait.Elapsed.TotalSeconds < 10 && !Native.ConcealUnityWindow(reefId))
                 Thread.Sleep(1);
         })
         { IsBackground = true, Name = "Reef window" }.Start();
@@ -254,10 +254,10 @@ internal sealed partial class DiveWindow : Window
         {
             if (reef is null or { HasExited: true }) { reefWait?.Stop(); return; }
             // An alpha of zero or less means the reef hasn't shown itself yet; polling continues
-            // until NewsSeconds have passed, then the fade goes ahead anyway.
+            // until 10 seconds have passed, then the fade goes ahead anyway.
             if (Native.UnityWindowAlpha(reef.Id) <= 0)
             {
-                if (since.Elapsed.TotalSeconds < NewsSeconds) return;
+                if (since.Elapsed.TotalSeconds < 10) return;
             }
 
             reefWait?.Stop();
@@ -333,11 +333,11 @@ internal sealed partial class DiveWindow : Window
             Art.B("#FFF0741C"), null, 0));
         art.Children.Add(Art.Shape("M 26,14.2 L 26,23.8 M 20,15 L 20,23", null,
             Art.B("#FFFAF6F0"), 2.4));
-        art.Children.Add(Art.Ellipse(27.6, 17.8, DrainKick, DrainKick, Art.B("#FF1A2018")));
-        var Icon = new Viewbox { Width = 17, Height = 17, Child = art };
-        Icon.VerticalAlignment = VerticalAlignment.Center;
-        Icon.Margin = new Thickness(0, 0, 5, 0);
-        return Icon;
+        art.Children.Add(Art.Ellipse(27.6, 17.8, 1.8, 1.8, Art.B("#FF1A2018")));
+        var icon = new Viewbox { Width = 17, Height = 17, Child = art };
+        icon.VerticalAlignment = VerticalAlignment.Center;
+        icon.Margin = new Thickness(0, 0, 5, 0);
+        return icon;
     }
 
     private void ReefClosed()
@@ -450,7 +450,7 @@ internal sealed partial class DiveWindow : Window
             {
                 startedFromArgs = true;
                 ShowResults(Challenge.Treasure, "Treasure dive", "The lamp is up!", "The lamp",
-                    205, 190, ContentTop, 2, preview: true);
+                    205, 190, 38, 2, preview: true);
             }
         });
     }

@@ -97,9 +97,9 @@ internal sealed partial class DiveWindow : Window
         // in freedive.
         var underWater = dive != null && transit != Transit.Up || free == Free.Hold;
         // The pair is (park level, water level). Under water the park loop drops to 0.15 and the
-        // water loop plays at DrainHold.
+        // water loop plays at 0.55.
         var target = silent ? (0, 0)
-                   : underWater ? (.15, DrainHold)
+                   : underWater ? (.15, .55)
                    : (1.0, 0);
         // Fades start only when the target changes, so calling this every frame does not restart
         // them.
@@ -121,7 +121,7 @@ internal sealed partial class DiveWindow : Window
             // 370 away gives 1 - 250/500 = 0.5. The pan is X/400 clamped to ±0.6, so 200 to the
             // right pans 0.5. The next creak comes 5 to 13 later.
             var near = Math.Clamp(1 - (away.Length - 120) / 500, 0, 1);
-            if (near > 0) Sound.Play($"creak-{Random.Shared.Next(2) + 1}", DrainHold * near, Math.Clamp(away.X / 400, -.6, .6));
+            if (near > 0) Sound.Play($"creak-{Random.Shared.Next(2) + 1}", .55 * near, Math.Clamp(away.X / 400, -.6, .6));
             nextCreak = t + 5 + Random.Shared.NextDouble() * 8;
         }
 
@@ -136,10 +136,10 @@ internal sealed partial class DiveWindow : Window
             return;
         }
         var swimming = Native.Down(Native.VK_SHIFT) && vel.Length > 60;
-        // At rest the gap after an exhale is DrainSwim plus up to 0.4 at random. Swimming hard
+        // At rest the gap after an exhale is 1.1 plus up to 0.4 at random. Swimming hard
         // (Shift and a speed over 60) makes it a fixed 0.25.
         nextBreath = t + Sound.Play($"exhale-{breathVariant % 2 + 1}", .6)
-                       + (swimming ? .25 : DrainSwim + Random.Shared.NextDouble() * .4);
+                       + (swimming ? .25 : 1.1 + Random.Shared.NextDouble() * .4);
         breathingOut = false;
         breathVariant = Random.Shared.Next(2);                        // and whichever of the two it is next
     }

@@ -92,7 +92,7 @@ internal sealed partial class DiveWindow : Window
     private int pilotIndex;
     private int pilotStops;
     private double pilotWait;
-    private (bool, int, bool, bool) pilotSeen;
+    private (bool Rescued, int Found, bool Carrying, bool Swam) pilotSeen;
     private readonly List<object> pilotEvents = new();
 
     private const double PanelWidth = 340, PanelHeight = 280;

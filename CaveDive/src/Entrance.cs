@@ -42,8 +42,7 @@ internal static class Entrance
 
     /// <summary>
     /// Fade is the pool's half-width about the middle: every scene sets fl and fr to mid ∓ 50, so
-    /// the opening is 100 wide. Fade is also reused as a plain size in a few places. Ground is the
-    /// depth of the band under the ground line: gy = h − 70.
+    /// the opening is 100 wide. Ground is the depth of the band under the ground line: gy = h − 70.
     /// </summary>
     public const double Fade = 50, HoleClear = 0.35, Ground = 70;
     /// <summary>
@@ -106,8 +105,8 @@ internal static class Entrance
         // and it closes down to the ground line, where the grass strip drawn later covers the
         // seam.
         c.Children.Add(Art.Shape($"M 0,{gy - 70} Q {w * .25},{gy - 120} {w * .5},{gy - 80} Q {w * .8},{gy - 125} {w},{gy - 85} L {w},{gy} L 0,{gy} Z", Art.B("#FF9CC7A4")));
-        // Nearer hill; its right end sits at gy − Fade, so the 50 is used here as a height.
-        c.Children.Add(Art.Shape($"M 0,{gy - 40} Q {w * .3},{gy - 85} {w * .6},{gy - 45} Q {w * .85},{gy - 75} {w},{gy - Fade} L {w},{gy} L 0,{gy} Z", Art.B("#FF7DB08A")));
+        // Nearer hill; its right end sits 50 above the ground line.
+        c.Children.Add(Art.Shape($"M 0,{gy - 40} Q {w * .3},{gy - 85} {w * .6},{gy - 45} Q {w * .85},{gy - 75} {w},{gy - 50} L {w},{gy} L 0,{gy} Z", Art.B("#FF7DB08A")));
 
         // a few pine-like evergreens in the distance
         foreach (var (fx, tall) in new[] { (0.62, 70.0), (0.74, 92.0), (0.86, 80.0), (0.97, 100.0) })
@@ -132,9 +131,8 @@ internal static class Entrance
         Lily(c, fr - 18, gy + 9, 8, flower: false);
 
         // the bank: boulders behind and either side, ferns, flowers
-        Boulder(c, fl - 14, gy + 4, Fade, 34);
-        // Boulder takes centre x, base y, width and height; the call above reuses Fade as a
-        // 50-wide boulder.
+        // Boulder takes centre x, base y, width and height.
+        Boulder(c, fl - 14, gy + 4, 50, 34);
         Boulder(c, fl - 46, gy - 2, 34, 22);
         Boulder(c, fr + 22, gy + 6, 58, 40);
         // Fern takes the root point, the frond length and a spread factor; 0.9 narrows the spray
@@ -528,10 +526,10 @@ internal static class Entrance
         // the hills behind, and the cliff above
         c.Children.Add(Art.Shape($"M 0,{gy - 60} Q {w * .3},{gy - 100} {w * .55},{gy - 66} Q {w * .8},{gy - 96} {w},{gy - 70} L {w},{gy} L 0,{gy} Z", Art.B("#FF94C29C")));
         var cliff = Gradient("#FFA39A86", "#FF6C6455");
-        // The cliff spans from fl − Fade, 100 left of the middle, to fr + 52. It closes along the
+        // The cliff spans from fl − 50, 100 left of the middle, to fr + 52. It closes along the
         // ground line, so the dark mouth drawn next sits on its face.
         c.Children.Add(Art.Shape(
-            $"M {fl - Fade},{gy} Q {fl - 56},{gy - 70} {mx - 30},{gy - 98} Q {mx + 10},{gy - 116} {fr + 30},{gy - 88} Q {fr + 60},{gy - 60} {fr + 52},{gy} Z",
+            $"M {fl - 50},{gy} Q {fl - 56},{gy - 70} {mx - 30},{gy - 98} Q {mx + 10},{gy - 116} {fr + 30},{gy - 88} Q {fr + 60},{gy - 60} {fr + 52},{gy} Z",
             cliff, Art.B("#FF5E5648"), 1.5));
         // a line across the cliff face
         c.Children.Add(Art.Shape($"M {fl - 30},{gy - 40} Q {mx - 20},{gy - 70} {fr + 10},{gy - 56}", null, Art.B("#507A705E"), 2));

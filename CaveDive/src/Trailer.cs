@@ -230,7 +230,7 @@ internal static class Trailer
             // Velocity is smoothed at 6/30 = 20% per frame, so the heading and the swim speed
             // passed to the view don't jitter.
             vel += ((pos - before) / step - vel) * Math.Min(1, step * 6);
-            if (vel.Length > DiverRadius) heading = Math.Atan2(vel.Y, vel.X) * 180 / Math.PI;
+            if (vel.Length > 12) heading = Math.Atan2(vel.Y, vel.X) * 180 / Math.PI;
             // At full speed the drain is 1.1 × 0.6 = 0.66 air per second, and half that below 20
             // px/s. Rescued, it is ×1.6, e.g. 1.056 per second. Air never drops below 0.
             air = Math.Max(0, air - (vel.Length < 20 ? 0.55 : 1.1) * (rescued ? 1.6 : 1) * 0.6 * step);
