@@ -331,9 +331,9 @@ public sealed class DiverBrain
   // Keep everything that matches the scenery: in horizontal bounds and on or above the sand.
   Vector3 Clamp(Vector3 p, bool loose = false)
   {
-    // The loose per-frame clamp lets the diver come within SwimReach of the edges, while targets
+    // The loose per-frame clamp lets the diver come within 0.3 of the edges, while targets
     // stay 1 inside them.
-    float margin = loose ? SwimReach : 1f;
+    float margin = loose ? 0.3f : 1f;
     float x = Mathf.Clamp(p.x, reef.Left + margin, reef.Right - margin);
     float z = Mathf.Clamp(p.z, -0.45f, 1.2f);
     float floor = reef.FloorAt(x, z) + 0.36f;

@@ -478,14 +478,14 @@ public sealed class ReefWorld
 
     /// <summary>
     /// Draws its phase from rng before any builder runs, so every kind consumes that draw. Fans are
-    /// scaled by ViewHeight, and brains and anemones are built at 0.6 of size.
+    /// scaled by 1.3, and brains and anemones are built at 0.6 of size.
     /// </summary>
     private void Coral(Part p, string kind, Vector3 at, float size, bool sight = true)
     {
         float phase = R(0, 6.3f);
         switch (kind)
         {
-            case "fan": SeaFan(p, at, size * ViewHeight, Pick("#D8323A", "#F2702A", "#C0284A", "#E8502E", "#F29A3A"), phase); break;
+            case "fan": SeaFan(p, at, size * 1.3f, Pick("#D8323A", "#F2702A", "#C0284A", "#E8502E", "#F29A3A"), phase); break;
             case "soft": SoftCoral(p, at, size, Pick("#F07AB0", "#E9579A", "#B070E0", "#F59A5A"), phase); break;
             case "brain": Brain(p, at, size * 0.6f); break;
             case "table": Table(p, at, size); break;
