@@ -27,10 +27,10 @@ internal sealed partial class DiveWindow : Window
         AppLog.Info($"Building the cave across {monitors.Count} monitor(s)");
         if (monitors.Count == 0 || hwnd == IntPtr.Zero) return;
         // A default tuple has a zero handle, so with no primary monitor the first monitor is used.
-        var main = monitors.FirstOrDefault(m => m.Item2.IsPrimary);
-        if (main.Item1 == IntPtr.Zero) main = monitors[0];
+        var main = monitors.FirstOrDefault(m => m.Info.IsPrimary);
+        if (main.Handle == IntPtr.Zero) main = monitors[0];
         var caveMonitors = CaveMonitors(monitors);
-        mainScale = Native.Dpi(main.Item1) / 96.0;
+        mainScale = Native.Dpi(main.Handle) / 96.0;
         // SceneRect is in physical pixels, so it is converted with the same mainScale as the cave
         // bounds, keeping the panel and tunnels in one coordinate space.
         var hole = SceneRect();
@@ -40,8 +40,8 @@ internal sealed partial class DiveWindow : Window
         // edge.
         var stagePoint = new Point(panel.Left + panel.Width / 2, panel.Bottom - 25);
         var caveBounds = caveMonitors.Select(m => new Rect(
-            m.Item2.rcWork.Left / mainScale, m.Item2.rcWork.Top / mainScale,
-            (m.Item2.rcWork.Right - m.Item2.rcWork.Left) / mainScale, (m.Item2.rcWork.Bottom - m.Item2.rcWork.Top) / mainScale)).ToList();
+            m.Info.rcWork.Left / mainScale, m.Info.rcWork.Top / mainScale,
+            (m.Info.rcWork.Right - m.Info.rcWork.Left) / mainScale, (m.Info.rcWork.Bottom - m.Info.rcWork.Top) / mainScale)).ToList();
         // With one fixed cave, the dive seed is cleared so settings.CaveSeed is used. Otherwise
         // StartDive supplies a seed of at least 1, so the zero test never falls back.
         if (!settings.NewCaveEachDive) diveSeed = 0;
@@ -121,7 +121,7 @@ internal sealed partial class DiveWindow : Window
 
     void BuildSign()
     {
-        sign.Child = Entrance.Sign(look, signRows, Entrance.SignPlace(look, PanelWidth).Item3);
+        sign.Child = Entrance.Sign(look, signRows, Entrance.SignPlace(look, PanelWidth).Width);
         // The sign is added only once, so its IsVisibleChanged handler is never attached twice;
         // only its content is replaced on each call.
         if (!frame.Children.Contains(sign))

@@ -272,8 +272,8 @@ internal sealed partial class DiveWindow : Window
     private Native.MONITORINFO PanelMonitor()
     {
         var monitors = Native.Monitors();
-        // Item2 of the entry PanelIndex picks is that monitor's info; rcWork gives the work area.
-        return monitors[PanelIndex(monitors)].Item2;
+        // rcWork of the monitor PanelIndex picks gives the work area.
+        return monitors[PanelIndex(monitors)].Info;
     }
 
     /// <summary>

@@ -485,26 +485,26 @@ internal sealed partial class DiveWindow : Window
     /// The monitor the panel sits on: the one named by MonitorIndex while that
     /// is a monitor this machine still has, otherwise the main monitor.
     /// </summary>
-    private int PanelIndex(List<(nint H, Native.MONITORINFO I)> monitors)
+    private int PanelIndex(List<(nint Handle, Native.MONITORINFO Info)> monitors)
     {
         int at = settings.MonitorIndex;
         // A saved index of 2 with only two monitors falls back to the primary; if no monitor
         // reports being primary, FindIndex gives −1 and Math.Max turns that into 0.
-        return at >= 0 && at < monitors.Count ? at : Math.Max(0, monitors.FindIndex(m => m.I.IsPrimary));
+        return at >= 0 && at < monitors.Count ? at : Math.Max(0, monitors.FindIndex(m => m.Info.IsPrimary));
     }
 
     /// <summary>
     /// The monitors the cave can show windows on: the panel's, plus the chosen
     /// ones. All the monitors that are there when nothing has been chosen.
     /// </summary>
-    private List<(nint H, Native.MONITORINFO I)> CaveMonitors(List<(nint H, Native.MONITORINFO I)> monitors)
+    private List<(nint Handle, Native.MONITORINFO Info)> CaveMonitors(List<(nint Handle, Native.MONITORINFO Info)> monitors)
     {
         // With no monitors chosen, the full list is returned as it came.
         if (settings.Screens.Count == 0 || monitors.Count == 0) return monitors;
 
         // By device name, which holds when the monitors' order changes.
-        string panelDevice = monitors[PanelIndex(monitors)].I.Device;
+        string panelDevice = monitors[PanelIndex(monitors)].Info.Device;
         // The panel's own monitor is always kept, and the list keeps the order it had in monitors.
-        return monitors.Where(m => m.I.Device == panelDevice || settings.Screens.Contains(m.I.Device)).ToList();
+        return monitors.Where(m => m.Info.Device == panelDevice || settings.Screens.Contains(m.Info.Device)).ToList();
     }
 }

@@ -96,9 +96,8 @@ internal sealed partial class DiveWindow : Window
         // && binds tighter than ||, so this reads as (diving and not rising) or holding a breath
         // in freedive.
         var underWater = dive != null && transit != Transit.Up || free == Free.Hold;
-        // The pair is (park level, water level). Under water the park loop drops to 0.15 and the
-        // water loop plays at 0.55.
-        var target = silent ? (0, 0)
+        // Under water the park loop drops to 0.15 and the water loop plays at 0.55.
+        (double Park, double Water) target = silent ? (0, 0)
                    : underWater ? (.15, .55)
                    : (1.0, 0);
         // Fades start only when the target changes, so calling this every frame does not restart
@@ -106,8 +105,8 @@ internal sealed partial class DiveWindow : Window
         if (target != soundTargets)
         {
             soundTargets = target;
-            parkSound?.FadeTo(target.Item1, 1.5);
-            waterSound?.FadeTo(target.Item2, 1.2);
+            parkSound?.FadeTo(target.Park, 1.5);
+            waterSound?.FadeTo(target.Water, 1.2);
         }
         // Breaths and creaks happen only mid-dive, never while going down or up, while paused or
         // while silent.

@@ -289,7 +289,7 @@ internal sealed partial class DiveWindow : Window
     // --- Sound ---
     private Sound.LoopHandle? parkSound;
     private Sound.LoopHandle? waterSound;
-    private (double, double) soundTargets;
+    private (double Park, double Water) soundTargets;
     private double nextBreath, nextCreak;
     private bool breathingOut;
     private int breathVariant;

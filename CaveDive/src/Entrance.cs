@@ -29,7 +29,7 @@ internal static class Entrance
     public static readonly string[] Names = { "Forest spring", "Sinkhole", "Grotto" };
 
     /// <summary>Where the sign sits for each entrance.</summary>
-    public static (double X, double Y, double Height) SignPlace(int look, double w) => look switch
+    public static (double X, double Y, double Width) SignPlace(int look, double w) => look switch
     {
         1 => (-12, 38, 210),
         2 => (-12, 38, 208),

@@ -215,9 +215,9 @@ internal static class Native
     public static bool Down(int key) => (GetAsyncKeyState(key) & 0x8000) != 0;
 
     /// <summary>All monitors, left to right, then top to bottom.</summary>
-    public static List<(nint, MONITORINFO)> Monitors()
+    public static List<(nint Handle, MONITORINFO Info)> Monitors()
     {
-        var list = new List<(nint, MONITORINFO)>();
+        var list = new List<(nint Handle, MONITORINFO Info)>();
         EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (monitor, _, _, _) =>
         {
             // cbSize must be set before GetMonitorInfo; a monitor whose info can't be read is left
@@ -228,7 +228,7 @@ internal static class Native
         }, IntPtr.Zero);
         // Monitors at x -1920 and x 0 come out with the -1920 one first; two monitors sharing a
         // Left edge are ordered by Top.
-        return list.OrderBy(m => m.Item2.rcMonitor.Left).ThenBy(m => m.Item2.rcMonitor.Top).ToList();
+        return list.OrderBy(m => m.Info.rcMonitor.Left).ThenBy(m => m.Info.rcMonitor.Top).ToList();
     }
 
     /// <summary>The monitor's effective DPI, 96 if it can't be read.</summary>
