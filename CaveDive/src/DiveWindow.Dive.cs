@@ -345,8 +345,8 @@ sealed partial class DiveWindow
 
     void ThroughThePool(double t)
     {
-        // Both directions last 1.2 seconds, with a running from 0 to 1.
-        var a = Math.Clamp((t - transitStart) / 1.2, 0, 1);
+        // Both directions last TransitTime, with a running from 0 to 1.
+        var a = Math.Clamp((t - transitStart) / TransitTime, 0, 1);
         var bottom = new Point(floatAt.X, sceneSize.Height - 25);
         if (transit == Transit.Down)
         {
@@ -359,9 +359,9 @@ sealed partial class DiveWindow
                 transit = Transit.None;
                 floater.Root.Visibility = Visibility.Collapsed;
                 pos = cave?.Entry ?? pos;
-                // The quadratic ease ends at a speed of 2 × drop ÷ 1.2 seconds, so the swim starts
+                // The quadratic ease ends at a speed of 2 × drop ÷ TransitTime, so the swim starts
                 // at that same downward speed.
-                vel = new Vector(0, 2 * (bottom.Y - floatAt.Y) / 1.2);   // carry the drop into the swim
+                vel = new Vector(0, 2 * (bottom.Y - floatAt.Y) / TransitTime);   // carry the drop into the swim
                 heading = 90;
                 // Resetting lastDraw makes the next frame draw again straight after this one.
                 lastDraw = 0;

@@ -168,7 +168,7 @@ internal sealed partial class DiveWindow : Window
             case Free.Countdown:
                 // Shows 5, 4, 3, 2, 1 across the first five seconds; Math.Max keeps it at 1 on a
                 // frame where e has just reached 5.
-                int secondsLeft = 5 - (int)e;
+                int secondsLeft = CountFrom - (int)e;
                 // Within each second the ring shrinks from 66 to 42, eased so it starts and ends
                 // slowly.
                 double pulse = e % 1, size = 66 - 24 * Ease(pulse);
@@ -176,7 +176,7 @@ internal sealed partial class DiveWindow : Window
                 freeBig.Text = Math.Max(1, secondsLeft).ToString();
                 freeSmall.Text = $"Take a full, comfortable breath and hold it. Your diver goes down for {Clock(settings.FreediveSeconds)}.";
                 freediver.Show(new Point(floatAt.X + Math.Sin(t * 0.5) * 2, floatAt.Y + Math.Sin(t * 1.3) * 1.5));
-                if (e >= 5) StartHold();
+                if (e >= CountFrom) StartHold();
                 break;
 
             case Free.Setup:
@@ -257,7 +257,7 @@ internal sealed partial class DiveWindow : Window
         var rect = SceneRect();
         var work = PanelMonitor().rcWork;
         double scale = Native.GetDpiForWindow(hwnd) / 96.0;
-        var g = new Native.RECT
+        var bounds = new Native.RECT
         {
             Left = rect.Left,
             Right = rect.Right,
@@ -266,7 +266,7 @@ internal sealed partial class DiveWindow : Window
         };
         // Any earlier dive window is closed, so only one exists at a time.
         freeWindow?.Close();
-        freeWindow = new FreediveWindow(g, Entrance.WaterOf(look));
+        freeWindow = new FreediveWindow(bounds, Entrance.WaterOf(look));
     }
 
     private Native.MONITORINFO PanelMonitor()
