@@ -63,7 +63,7 @@ internal sealed partial class DiveWindow
 
         // The tuple array fixes both the row order and the caption text, so adding a readout here
         // also adds its grid row.
-        var labels = new[] { ("AIR", airText), ("TIME", timeText), ("DEPTH", depthText) };
+        var labels = new (string Caption, TextBlock Value)[] { ("AIR", airText), ("TIME", timeText), ("DEPTH", depthText) };
         for (int i = 0; i < labels.Length; i++)
         {
             // A row is added per entry, so row i exists before the caption and the value are
@@ -71,7 +71,7 @@ internal sealed partial class DiveWindow
             readout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var caption = new TextBlock
             {
-                Text = labels[i].Item1,
+                Text = labels[i].Caption,
                 FontSize = Art.T(9),
                 FontWeight = FontWeights.Bold,
                 Foreground = Art.B(LcdDim),
@@ -79,10 +79,10 @@ internal sealed partial class DiveWindow
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetRow(caption, i);
-            Grid.SetRow(labels[i].Item2, i);
-            Grid.SetColumn(labels[i].Item2, 1);
+            Grid.SetRow(labels[i].Value, i);
+            Grid.SetColumn(labels[i].Value, 1);
             readout.Children.Add(caption);
-            readout.Children.Add(labels[i].Item2);
+            readout.Children.Add(labels[i].Value);
         }
 
         var panel = new Border
@@ -229,7 +229,7 @@ internal sealed partial class DiveWindow
         // Star 0 follows GoalMet, star 1 holds while at least a third of the air remains, and star
         // 2 holds while elapsed time is within diveTarget.
         HudStar(0, GoalMet);
-        HudStar(1, air >= 100.0 / 3);
+        HudStar(1, air >= Score.ThirdOfAir);
         HudStar(2, elapsed <= diveTarget);
     }
 
