@@ -55,8 +55,7 @@ sealed partial class DiveWindow
         var key = finished.ToString();
         // With no treasure chosen, the lamp's data stands in.
         var what = Treasures.Of(treasure ?? Treasure.Lamp);
-        var target = diveTarget;
-        var stars = Score.Stars(success, air, elapsed, target);
+        var stars = Score.Stars(success, air, elapsed, diveTarget);
         var brokeRecord = false;
         if (success)
         {
@@ -110,8 +109,8 @@ sealed partial class DiveWindow
                 _ => "Some spots are still unmapped.",
             }),
         };
-        AppLog.Info($"Dive results: {finished}, {how}, {stars} stars, {Clock(elapsed)} (target {Clock(target)}), {air:0}% air");
-        ShowResults(finished, title, text, line, elapsed, target, air, stars, brokeRecord);
+        AppLog.Info($"Dive results: {finished}, {how}, {stars} stars, {Clock(elapsed)} (target {Clock(diveTarget)}), {air:0}% air");
+        ShowResults(finished, title, text, line, elapsed, diveTarget, air, stars, brokeRecord);
     }
 
     // Locking or leaving the computer pauses the game; coming back carries on.
