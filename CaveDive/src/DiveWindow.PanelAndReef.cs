@@ -222,9 +222,9 @@ internal sealed partial class DiveWindow : Window
         new Thread(() =>
         {
             var wait = Stopwatch.StartNew();
-            // Retries about every millisecond until the window is concealed or 10 seconds have
+            // Retries about every millisecond until the window is concealed or ReefShowSeconds have
             // passed.
-            while (wait.Elapsed.TotalSeconds < 10 && !Native.ConcealUnityWindow(reefId))
+            while (wait.Elapsed.TotalSeconds < ReefShowSeconds && !Native.ConcealUnityWindow(reefId))
                 Thread.Sleep(1);
         })
         { IsBackground = true, Name = "Reef window" }.Start();
@@ -254,10 +254,10 @@ internal sealed partial class DiveWindow : Window
         {
             if (reef is null or { HasExited: true }) { reefWait?.Stop(); return; }
             // An alpha of zero or less means the reef hasn't shown itself yet; polling continues
-            // until 10 seconds have passed, then the fade goes ahead anyway.
+            // until ReefShowSeconds have passed, then the fade goes ahead anyway.
             if (Native.UnityWindowAlpha(reef.Id) <= 0)
             {
-                if (since.Elapsed.TotalSeconds < 10) return;
+                if (since.Elapsed.TotalSeconds < ReefShowSeconds) return;
             }
 
             reefWait?.Stop();

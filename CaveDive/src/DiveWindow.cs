@@ -188,6 +188,8 @@ internal sealed partial class DiveWindow : Window
 
     private Process? reef;
     private const int ReefBackToSpring = 10;
+    /// <summary>How long the reef may take to show its window before the panel goes ahead anyway.</summary>
+    private const double ReefShowSeconds = 10;
     private DispatcherTimer? reefWait;
     private bool panelFadingOut;
     private readonly DispatcherTimer newsAway = new() { Interval = TimeSpan.FromSeconds(NewsSeconds) };
